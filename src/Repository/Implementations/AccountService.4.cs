@@ -1,0 +1,433 @@
+using IdentityServer4.Stores;
+using Microsoft.AspNetCore.Identity;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.IdentityModel.Tokens;
+using System.IdentityModel.Tokens.Jwt;
+using System.Net.Mail;
+using System.Security.Claims;
+using System.Text;
+using VC_CommonMethod.Model;
+using VC_BusinessAccessLayer.Models.Common;
+using VC_BusinessAccessLayer.Models.ClinicDb;
+using VC_BusinessAccessLayer.Models.MainDb;
+using VC_BusinessAccessLayer.ViewModel.Users;
+using VC_BusinessAccessLayer.ViewModels.Common;
+using VC_BusinessAccessLayer.ViewModels.Users;
+using VC_DataAccessLayer;
+using GartaTra.Repository.Abstractions;
+using VC_CommonMethod.MiddelWare.ResponseData;
+using VC_CommonMethod.ViewModels.VMUser;
+using Dapper;
+using ExtensionMethods = VC_CommonMethod.Model.ExtensionMethods;
+using VC_CommonMethod.Model;
+using Microsoft.Extensions.Configuration;
+using System.Data.SqlClient;
+using Microsoft.AspNetCore.Http;
+using System.Data;
+
+namespace GartaTra.Repository.Implementations
+{
+    public partial class AccountService : IAccountService
+    {
+        #region Methods
+
+        private GUserVM RecursiveforNodes(List<GUserVM> documentCatogry, GUserVM Catogry)
+        {
+            var subcat = documentCatogry.Where(w => w.ReportingTo == Catogry.Email).ToList();
+            if (subcat != null && subcat.Count > 0)
+            {
+                Catogry.SubUsers = subcat;
+
+                foreach (var subitem in subcat)
+                {
+                    checkUser.Add(subitem.ReportingTo);
+                    var PT = RecursiveforNodes(documentCatogry, subitem);
+                    if (PT is null)
+                        return Catogry;
+                    PT = RecursiveforNodes(documentCatogry, subitem);
+                }
+            }
+            else
+            {
+                return Catogry;
+            }
+
+            return Catogry;
+        }
+
+        public ResponseModel GetRegisterUserProfile()
+        {
+            string rolename = TokenData.Role;
+            if (rolename is null)
+            {
+                return ResponseData.ErrorResponse(null, "Role Name is not provided.");
+            }
+            var roleVM = new VmRegisterUserProfile();
+            using var connection = new SqlConnection(CommonUtil.GetMainConnectionString());
+            using (var multi = connection.QueryMultiple("GetRegisterUserProfile",
+                                                           new DynamicParameters(new Dictionary<string, object?>() {
+                                                                { "@RoleName", rolename }}), null, null, CommandType.StoredProcedure))
+            {
+                roleVM.Roles = multi.Read<VmAllRoles>().ToList();
+                roleVM.Teams = multi.Read<VmNameId>().ToList();
+                roleVM.Designations = multi.Read<VmNameId>().ToList();
+            }
+
+            return ResponseData.FoundSuccessResponse(roleVM);
+        }
+
+        public ResponseModel GetAllRoles()
+        {
+            string rolename = TokenData.Role;
+            if (rolename is null)
+            {
+                return ResponseData.ErrorResponse(null, "Role Name is not provided.");
+            }
+            var dC = new DynamicParameters(new Dictionary<string, object?>() {
+                                                                { "@RoleName", rolename }});
+
+            var res = DapperUtility.ExecuteDapperProcedureMain<object>("Sp_GetAllRoles", dC);
+            return ResponseData.FoundSuccessResponse(res);
+        }
+
+        private string GenerateNewJwtToken(JwtSecurityToken jwtToken, string jwtKey, string jwtExpiry)
+        {
+            var tTempKey = Convert.ToInt64(jwtToken.Claims.Single(x => x.Type.Equals("RandomKEY", StringComparison.InvariantCultureIgnoreCase)).Value);
+            var tStempKey = jwtToken.Claims.Single(x => x.Type.Equals("STEMP", StringComparison.InvariantCultureIgnoreCase)).Value;
+            var email = jwtToken.Claims.Single(x => x.Type.Equals("UserEmail", StringComparison.InvariantCultureIgnoreCase)).Value;
+            var fullname = jwtToken.Claims.Single(x => x.Type.Equals("UserName", StringComparison.InvariantCultureIgnoreCase)).Value;
+            var sub = jwtToken.Claims.Single(x => x.Type.Equals("UserId", StringComparison.InvariantCultureIgnoreCase)).Value;
+            var userId = jwtToken.Claims.Single(x => x.Type.Equals("jti", StringComparison.InvariantCultureIgnoreCase)).Value;
+            var tempKey = jwtToken.Claims.Single(x => x.Type.Equals("TEMP", StringComparison.InvariantCultureIgnoreCase)).Value;
+            var role = jwtToken.Claims.Single(x => x.Type.Equals("Role", StringComparison.InvariantCultureIgnoreCase)).Value;
+            var licenseHolder = jwtToken.Claims.Single(x => x.Type.Equals("LH", StringComparison.InvariantCultureIgnoreCase)).Value;
+            var randomKeyCode = jwtToken.Claims.Single(x => x.Type.Equals("RandomKeyCode", StringComparison.InvariantCultureIgnoreCase)).Value;
+            var isAllowMultiplePractice = jwtToken.Claims.Single(x => x.Type.Equals("IsAllowMultiplePractice", StringComparison.InvariantCultureIgnoreCase)).Value;
+            List<Claim>? claims = null;
+            var UserPracticeId = DapperUtility.ExecuteDapperQueryFirstOrDefaultMain<long>("select PracticeId from GalmeLin.dbo.AspNetUsers where Email = @Email", new DynamicParameters(new { Email = email }));
+            if (UserPracticeId == tTempKey)
+            {
+                if (ExtensionMethods.IsNull(tempKey))
+                {
+                    claims = new List<Claim>()
+                    {
+                        new Claim("email", email),
+                        new Claim("jti", userId),
+                        new Claim("UserId", sub),
+                        new Claim("Role",role),
+                        new Claim("UserGUID", userId),
+                        new Claim("UserName", fullname),
+                        new Claim("STEMP", tStempKey),
+                        new Claim("LH", licenseHolder),
+                        new Claim("RandomKEY", tTempKey.ToString()),
+                        new Claim("UserEmail", email),
+                        new Claim("RandomKeyCode", randomKeyCode),
+                        new Claim("AppName", "EHR-PMS"),
+                        new Claim("IsAllowMultiplePractice",isAllowMultiplePractice.ToString())
+                    };
+                }
+                else
+                {
+                    claims = new List<Claim>()
+                    {
+                        new Claim("email", email),
+                        new Claim("jti", userId),
+                        new Claim("UserId", sub),
+                        new Claim("Role",role),
+                        new Claim("UserGUID", userId),
+                        new Claim("UserName", fullname),
+                        new Claim("TEMP", tempKey),
+                        new Claim("STEMP", tStempKey),
+                        new Claim("LH", licenseHolder),
+                        new Claim("RandomKEY", tTempKey.ToString()),
+                        new Claim("UserEmail", email),
+                        new Claim("RandomKeyCode", randomKeyCode),
+                        new Claim("AppName", "EHR-PMS"),
+                        new Claim("IsAllowMultiplePractice",isAllowMultiplePractice.ToString()),
+                    };
+                }
+
+                var signIn = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(jwtKey));
+                var signinCredential = new SigningCredentials(signIn, SecurityAlgorithms.HmacSha256);
+                var expiry = DateTime.Now;
+                var expirryTime = expiry.AddDays(Convert.ToDouble(jwtExpiry));
+                var securityToken = new JwtSecurityToken(jwtToken.Issuer, jwtToken.Audiences.First(), claims, null, expirryTime, signinCredential);
+                return new JwtSecurityTokenHandler().WriteToken(securityToken);
+            }
+            else
+            {
+                var PracticeUser = DapperUtility.ExecuteDapperQueryFirstOrDefaultMain<MainAuthIdentityCustom>("select * from GalmeLin.dbo.AspNetUsers where Email = @Email", new DynamicParameters(new { Email = email }));
+                #region Query
+                string queryAllDBConnectionDetail = $" SELECT  mdd.Id as DbDetailId, mdd.Server, mdd.ContextName, mp.id as practiceId, mp.Code as PracticeCode FROM dbo.MainDbDetail mdd LEFT JOIN dbo.MainPractice mp ON mp.DbDetailId = mdd.id AND mp.InActive = 0 WHERE mdd.InActive = 0 AND mp.id = {UserPracticeId} ; ";
+
+                #endregion Query
+                PracticeDataWithDbId dbConnectionList = DapperUtility.ExecuteDapperQueryFirstOrDefaultMain<PracticeDataWithDbId>(queryAllDBConnectionDetail);
+                var roles = _userManager.GetRolesAsync(PracticeUser).Result.SingleOrDefault() ?? "None";
+                var refreshToken = Guid.NewGuid().ToString();
+                var tokenObj = GenerateLoginJwtToken(refreshToken, email, PracticeUser, roles, dbConnectionList.ContextName, dbConnectionList.Server, dbConnectionList.PracticeId, dbConnectionList.PracticeCode.ToString());
+                return tokenObj.ToString();
+            }
+        }
+
+        public ResponseModel FindRoleTeamSupervisors(CRoleManager cRoleManager)
+        {
+            var role = cRoleManager.Role.ToUpper();
+            if (role == "SUPER ADMIN" || role == "ADMIN" || role == "SUPER USER" || role == "SENIOR MANAGER" || role == "CLIENT ADMIN")
+            {
+                return ResponseData.ErrorResponse(cRoleManager, "Not allowed to see higher supervisors.");
+            }
+
+            var whereStatement = "";
+            if (cRoleManager.TeamId is not null && cRoleManager.TeamId != 0)
+                whereStatement += $" AND u.TeamId = {cRoleManager.TeamId}  ";
+            if (cRoleManager.DesignationId is not null && cRoleManager.DesignationId != 0)
+                whereStatement += $" AND u.DesignationId = {cRoleManager.DesignationId}  ";
+
+            var param = new DynamicParameters();
+            param.Add("@roleName", cRoleManager.Role);
+            param.Add("@whereStatement", whereStatement);
+
+            var result = DapperUtility.ExecuteDapperProcedureMain<GRoleManager>("SP_FindRoleTeamSupervisors", param);
+            return ResponseData.FoundSuccessResponse(result);
+        }
+
+        #region Methods for find Billing users
+
+        public ResponseModel FindBillingUsers(VMSearchCriteria SearchCriteria)
+        {
+            string whereOwp = " Where 1=1 ";
+
+            if (SearchCriteria is not null && SearchCriteria.Param_list is not null && SearchCriteria.Param_list.Count > 0)
+            {
+                string key = "";
+                string val = "";
+                for (int i = 0; i < SearchCriteria.Param_list.Count; i++)
+                {
+                    VMKeyValue user_expense_criteria = new VMKeyValue();
+                    user_expense_criteria = SearchCriteria.Param_list[i];
+                    if (user_expense_criteria != null)
+                    {
+                        key = (string.IsNullOrEmpty(user_expense_criteria.Key) == true) ? "" : user_expense_criteria.Key;
+                        val = (string.IsNullOrEmpty(user_expense_criteria.Value) == true) ? "" : user_expense_criteria.Value.Replace("'", "''");
+                    }
+                    if (key != "" && val != "")
+                    {
+                        switch (key.ToUpper())
+                        {
+                            case "CRITERIA":
+                                whereOwp = whereOwp + " and (u.firstName like'" + val.ToString() + "%' or  u.lastName like '" + val.ToString() + "%' or u.Email like '" + val.ToString() + "%')";
+                                break;
+                            case "USERTYPE":
+                                {
+                                    if (val.ToUpper() != "BOTH")
+                                    {
+                                        whereOwp = whereOwp + " and (u.UserType = '" + val + "' )";
+                                    }
+                                }
+                                break;
+                            case "NAME":
+                                whereOwp = whereOwp + " and (u.firstName  +' '+ u.lastName like '%" + val + "%' )";
+                                break;
+                            case "EMAIL":
+                                whereOwp = whereOwp + " and u.Email like '%" + val + "%' ";
+                                break;
+                            case "DBDETAILID":
+                                if (long.TryParse(val, out var dbDetailId))
+                                    whereOwp = whereOwp + " and u.DbDetailId = " + dbDetailId;
+                                break;
+                            case "TEAMID":
+                                if (long.TryParse(val, out var teamId))
+                                    whereOwp = whereOwp + " and u.TeamId = " + teamId;
+                                break;
+                            case "BLOCKEDUSER":
+                                {
+                                    if (val == "true")
+                                        whereOwp += " and isuserblock = 1";
+                                    if (val == "false")
+                                        whereOwp += " and isuserblock = 0";
+                                }
+                                break;
+                        }
+                    }
+                }
+            }
+
+            var findVComUser = DapperUtility.ExecuteDapperProcedureForPaginationMain(SearchCriteria, "SP_FindBillingUser", whereOwp, null);
+            return findVComUser;
+
+        }
+        #endregion
+
+        public ResponseModel FindGalmeLinUsers(VMSearchCriteria SearchCriteria)
+        {
+            var response = new ResponseModel();
+            if (SearchCriteria.Param_list is not null && SearchCriteria.Param_list.Count > 0)
+            {
+                string key = "";
+                string val = "";
+                for (int i = 0; i < SearchCriteria.Param_list.Count; i++)
+                {
+                    VMKeyValue user_expense_criteria = new VMKeyValue();
+                    user_expense_criteria = SearchCriteria.Param_list[i];
+                    if (user_expense_criteria != null)
+                    {
+                        key = (string.IsNullOrEmpty(user_expense_criteria.Key.ToString()) == true) ? "" : user_expense_criteria.Key.ToString().ToUpper();
+                        val = (string.IsNullOrEmpty(user_expense_criteria.Value.ToString()) == true) ? "" : user_expense_criteria.Value.ToString().ToUpper();
+                    }
+                    if (key != "" && val != "")
+                    {
+                        var res = key.ToUpper();
+
+                        switch (res)
+                        {
+                            case "USERTYPE":
+                                {
+                                    switch (val.ToUpper())
+                                    {
+                                        case "EHR":
+                                            response = FindUsers(SearchCriteria);
+                                            break;
+                                        case "BILLING":
+                                        case "PMS":
+                                            response = FindBillingUsers(SearchCriteria);
+                                            break;
+                                        case "BOTH":
+                                            response = FindBillingUsers(SearchCriteria);
+                                            break;
+                                    }
+                                }
+                                break;
+                        }
+                    }
+                }
+            }
+
+            return response;
+        }
+
+        #endregion
+        #region RefreshToken
+
+        public ResponseModel RefreshToken()
+        {
+            var email = TokenData.UserEmail;
+            var user = DapperUtility.ExecuteDapperQueryFirstOrDefaultMain<MainAuthIdentityCustom>("select * from GalmeLin.dbo.AspNetUsers where Email = @Email", new DynamicParameters(new { Email = email }));
+            #region Query
+            string queryAllDBConnectionDetail = $" SELECT  mdd.Id as DbDetailId, mdd.Server, mdd.ContextName, mp.id as practiceId, mp.Code as PracticeCode FROM dbo.MainDbDetail mdd LEFT JOIN dbo.MainPractice mp ON mp.DbDetailId = mdd.id AND mp.InActive = 0 WHERE mdd.InActive = 0 AND mp.id = {user.PracticeId} ; ";
+
+            #endregion Query
+            PracticeDataWithDbId dbConnectionList = DapperUtility.ExecuteDapperQueryFirstOrDefaultMain<PracticeDataWithDbId>(queryAllDBConnectionDetail);
+            var roles = _userManager.GetRolesAsync(user).Result.SingleOrDefault() ?? "None";
+            var refreshToken = Guid.NewGuid().ToString();
+            var tokenObj = GenerateLoginJwtToken(refreshToken, email, user, roles, dbConnectionList.ContextName, dbConnectionList.Server, dbConnectionList.PracticeId, dbConnectionList.PracticeCode.ToString());
+            tokenObj = Encrypt.EncryptString(tokenObj.ToString(), _configuration["KeySettings:Pass"]);
+            var bytes = System.Text.Encoding.UTF8.GetBytes(tokenObj.ToString());
+            var token= Convert.ToBase64String(bytes);
+            return ResponseData.GetSuccessResponse(new { token });
+        }
+        public ResponseModel GetUserRightsAfterRefresh()
+        {
+            var email = TokenData.UserEmail;
+            var id = TokenData.UserId;
+            var role = TokenData.Role;
+            var LH = TokenData.ContextName;
+            var practiceId = TokenData.PracticeId;
+            var UserType=DapperUtility.ExecuteDapperQueryFirstOrDefaultMain<string>("SELECT UserType From AspNetUsers WHERE Email = @Email", new DynamicParameters(new { Email = email }));
+            Dictionary<string, bool>? RightObj = UserType.ToUpper() == "EHR" ? GetEHRUserRights(practiceId, id, false, LH) : GetPMSUserRightsNew(id, role, practiceId);
+            var data = new { RightObj };
+            return ResponseData.GetSuccessResponse(data);
+        }
+        #endregion
+        #region Reset Password
+
+        public async Task<ResponseModel> ResetPassword(CResetPass cResetPass)
+        {
+            var NewPassword = AESEncrytDecrypt.DecryptStringAES(cResetPass.NewPassword);
+
+            var user = await _userManager.FindByEmailAsync(cResetPass.Email);
+
+            if (user is not null)
+            {
+                var removePwdResult = await _userManager.RemovePasswordAsync(user);
+                if (removePwdResult.Succeeded)
+                {
+                    var result = await _userManager.AddPasswordAsync(user, NewPassword);
+                    if (result.Succeeded)
+                    {
+                        user.FirstChangePassStatus = true;
+                        user.LastChangePassDate = DateTime.Now;
+                        user.IsUserBlock = false;
+                        user.LogInAttempts = 0;
+                        user.BlockNote = "";
+                        _context_main.Entry(user).State = EntityState.Modified;
+                        await _context_main.SaveChangesAsync();
+                    }
+                    else
+                    {
+                        return ResponseData.NotFoundResponse("Password reset failed.");
+                    }
+                }
+
+            }
+            else
+            {
+                return ResponseData.NotFoundResponse("User Not Found");
+            }
+
+            return ResponseData.FoundSuccessResponse("Password Successfully Updated");
+
+        }
+
+        public async Task<ResponseModel> ChangePassword(CChangePass cChangePass)
+        {
+            var NewPassword = AESEncrytDecrypt.DecryptStringAES(cChangePass.NewPassword);
+            var OldPassword = AESEncrytDecrypt.DecryptStringAES(cChangePass.OldPassword);
+
+            var user = await _userManager.FindByEmailAsync(cChangePass.Email);
+
+            if (user is not null)
+            {
+
+                if (user.IsUserBlockByAdmin || user.IsUserBlock)
+                {
+                    return ResponseData.ErrorResponse(cChangePass, user.BlockNote);
+                }
+                var res = await _signInManager.PasswordSignInAsync(cChangePass.Email, OldPassword, false, false);
+                if (res.Succeeded)
+                {
+                    var removePwdResult = await _userManager.RemovePasswordAsync(user);
+                    if (removePwdResult.Succeeded)
+                    {
+                        var result = await _userManager.AddPasswordAsync(user, NewPassword);
+                        if (result.Succeeded)
+                        {
+                            user.FirstChangePassStatus = true;
+                            user.LastChangePassDate = DateTime.Now;
+                            user.IsUserBlock = false;
+                            user.LogInAttempts = 0;
+                            user.BlockNote = "";
+                            _context_main.Entry(user).State = EntityState.Modified;
+                            await _context_main.SaveChangesAsync();
+                        }
+                        else
+                        {
+                            return ResponseData.NotFoundResponse("Password reset failed.");
+                        }
+                    }
+                }
+                else
+                {
+                    return ResponseData.NotFoundResponse("Please send Correct Old Password.");
+                }
+            }
+            else
+            {
+                return ResponseData.NotFoundResponse("User Not Found");
+            }
+
+            return ResponseData.FoundSuccessResponse("Password Successfully Updated");
+
+        }
+        #endregion 
+    }
+}
