@@ -1,6 +1,4 @@
 using VC_BusinessAccessLayer.Models.Common;
-using VC_BusinessAccessLayer.ViewModels.Admin;
-using VC_BusinessAccessLayer.ViewModels.Admin.VMMaster;
 using VC_BusinessAccessLayer.ViewModels.Main;
 using System.Data;
 using VC_CommonMethod.Model;

@@ -12,7 +12,6 @@ using System.Linq;
 using System.Security.Claims;
 using System.Text;
 using System.Threading.Tasks;
-using GartaTra.Models;
 using GartaTra.Repository.Abstractions;
 using GartaTra.ViewModels;
 using VC_BusinessAccessLayer.Models.Common;
@@ -26,7 +25,6 @@ using VC_CommonMethod.Repository.Abstractions;
 using VC_CommonMethod.Repository.Implementations;
 using VC_CommonMethod.ViewModels.VMUser;
 using VC_DataAccessLayer;
-using GarneLorMdPM.Models;
 
 namespace GartaTra.Repository.Implementations
 {
@@ -119,7 +117,7 @@ namespace GartaTra.Repository.Implementations
             if (userID > 0 || emergencyAccess)
             {
                 DynamicParameters parameters = new DynamicParameters();
-                parameters.Add("@practiceId", practiceID, DbType.Boolean, ParameterDirection.Input);
+                parameters.Add("@practiceId", practiceID, DbType.Int64, ParameterDirection.Input);
                 parameters.Add("@userID", userID, DbType.String, ParameterDirection.Input);
                 parameters.Add("@emergencyAccess", emergencyAccess, DbType.Boolean, ParameterDirection.Input);
                 DataTable dtUserRights = CommonUtil.ToDataTable(DapperUtility.ExecuteDapperProcedureClient("SP_GetUserRights", parameters, _context_client));

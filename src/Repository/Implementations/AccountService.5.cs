@@ -1,5 +1,4 @@
 using Dapper;
-using IdentityServer4;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
@@ -14,10 +13,8 @@ using System.Security.Claims;
 using System.Threading.Tasks;
 using VC_BusinessAccessLayer.Models;
 using VC_BusinessAccessLayer.Models.Common;
-using VC_BusinessAccessLayer.Models.EHR.MasterDb;
 using VC_BusinessAccessLayer.Models.MainDb;
 using VC_BusinessAccessLayer.Models.MainDb.AppModules;
-using VC_BusinessAccessLayer.Models.MainDb.FieldMapping;
 using VC_BusinessAccessLayer.ViewModels.Common;
 using VC_BusinessAccessLayer.ViewModels.Main;
 using VC_CommonMethod.MiddelWare.ResponseData;
@@ -32,8 +29,6 @@ using Microsoft.AspNetCore.Http;
 using System.IdentityModel.Tokens.Jwt;
 using System.Data.Common;
 using Microsoft.VisualBasic;
-using VC_BusinessAccessLayer.ViewModels.EHR.MasterModels;
-using VC_BusinessAccessLayer.Common.Te;
 using Microsoft.AspNetCore.Mvc.Filters;
 
 namespace GartaTra.Repository.Implementations

@@ -15,15 +15,12 @@ using Dapper;
 using System.Data.SqlClient;
 using VC_BusinessAccessLayer.ViewModels.Main;
 using VC_BusinessAccessLayer.Models.MainDb;
-using VC_BusinessAccessLayer.ViewModels.Client;
 using VC_CommonMethod.Model;
 using VC_CommonMethod.ViewModels;
 using DAL;
-using VC_BusinessAccessLayer.ViewModels.Client.PublicHealthSurveillanceModels;
 using VC_BusinessAccessLayer.Models.Common;
 using Microsoft.AspNetCore.Http;
 using VC_CommonMethod.Model.Email;
-using VC_CommonMethod.ViewModels.VMClaim;
 using VC_CommonMethod.ViewModels.VMUser;
 using VC_CommonMethod.Repository.Abstractions;
 using VC_DataAccessLayer;
@@ -56,99 +53,6 @@ namespace GartaTra.Repository.Implementations
             _contextaccessor = icontextaccessor;
             TokenData = _tokenData;
             _lookUpService = lookUpService;
-        }
-
-        public async Task<ResponseModel> Login(LoginVM model)
-        {
-            var user = await _userManager.FindByEmailAsync(model.Email);
-            if (user is not null && !user.Active)
-            {
-                return ResponseData.FailedResponse($"('{model.Email}' is currently deactivated!)")!;
-            }
-
-            if (user is not null && await _userManager.CheckPasswordAsync(user, model.Password))
-            {
-                var getPurchaseDate = new MainSubscription();
-                if (getPurchaseDate != null)
-                {
-                    if ((getPurchaseDate.StartDate >= DateTime.Now || getPurchaseDate.EndDate >= DateTime.Now))
-                    {
-                        return ResponseData.FailedResponse($"Subscription expired. Please contact to administrator!")!;
-                    }
-                }
-            }
-
-            if (user != null && await _userManager.CheckPasswordAsync(user, model.Password))
-            {
-                var getroles = await _userManager.GetRolesAsync(user);
-                var getClaims = await _userManager.GetClaimsAsync(user);
-
-                var authClaims = new List<Claim>
-                {
-                    new Claim("UserEmail", user.Email!),
-                    new Claim("UserGUID", user.Id.ToString()),
-                    new Claim("ContextName", user.DbDetailInfo.DbName),
-                    new Claim("DbURL", user.DbDetailInfo.DbURL),
-                    new Claim("PracticeId", user.PracticeId.ToString()),
-                    new Claim("ContextId", user.DbDetailId.ToString()),
-                    new Claim("DbUSerName", user.DbDetailInfo.DbUsername),
-                    new Claim("DbPassword", user.DbDetailInfo.DbPassword),
-                    new Claim("LocationId", ""),
-                    new Claim("RefProviderId", ""),
-                    new Claim("ProviderId", ""),
-                    new Claim("ERxId", user.ERxId.ToString()),
-                    new Claim("UserName", user.FirstName + " " +user.LastName),
-                    new Claim("UserDisplayName", user.FirstName + " " + user.LastName),
-                    new Claim("DbServerName", user.DbDetailInfo.ConnectionString),
-                };
-
-
-                if (getroles.FirstOrDefault() != null)
-                {
-                    authClaims.Add(new Claim(ClaimTypes.Role, getroles.FirstOrDefault()!));
-                }
-
-                foreach (var item in getClaims)
-                {
-                    if (item.Type == "Class")
-                    {
-                        authClaims.Add(new Claim("Class", item.Value));
-                    }
-                }
-
-                var AccessToken = GetToken(authClaims);
-                var RefreshToken = GenerateRefreshToken();
-
-                _ = int.TryParse(_configuration["JWT:RefreshTokenValidityInDays"], out int refreshTokenValidityInDays);
-
-                user.RefreshToken = RefreshToken;
-                user.RefreshTokenExpiryTime = DateTime.UtcNow.AddDays(refreshTokenValidityInDays);
-
-                await _userManager.UpdateAsync(user);
-
-                return new ResponseModel()
-                {
-                    Type = user.Type,
-                    ResponseData = new
-                    {
-                        access_token = new JwtSecurityTokenHandler().WriteToken(AccessToken),
-                        expiration = AccessToken.ValidTo,
-                        refresh_token = RefreshToken,
-                        fullName = user.FirstName + " " + user.LastName,
-                        email = user.Email,
-                        practiceId = user.PracticeId,
-                        db = user.DbDetail,
-                        role = getroles.FirstOrDefault(),
-                        ERxId = user.ERxId,
-                        PracticeName = user.MainPractice.Name,
-                        PracticeCode = user.MainPractice.Code,
-                    },
-                    Result = StaticResources.FoundSuccess,
-                    ResultType = StaticResources.FoundSuccess,
-
-                }!;
-            }
-            return ResponseData.ErrorResponse(model.Email)!;
         }
 
         public async Task<ResponseModel> Save(MainAccountVM model)
@@ -284,13 +188,13 @@ namespace GartaTra.Repository.Implementations
                                 model.MainPractice.ContextId = data[0].Dbdetail.Dbdetail.Dbdetail.Id;
                                 model.MainPractice.AddedBy = TokenData.UserEmail;
                                 model.MainPractice.AddedDate = DateTime.Now;
-                                model.MainPractice.Address111 = data[0].Dbdetail.Dbdetail.PracticeSetting.AddressLine1 == null ? data[0].Dbdetail.Dbdetail.PracticeSetting.AddressLine2 : data[0].Dbdetail.Dbdetail.PracticeSetting.AddressLine1;
-                                model.MainPractice.City = data[0].Dbdetail.Dbdetail.City.Name!;
-                                model.MainPractice.State = data[0].Dbdetail.Dbdetail.Dbdetail.StateName;
-                                model.MainPractice.Zip = data[0].Dbdetail.Dbdetail.PracticeSetting.Zip;
-                                model.MainPractice.Country = data[0].Dbdetail.Dbdetail.PracticeSetting.Country;
-                                model.MainPractice.Phone = data[0].Dbdetail.Dbdetail.PracticeSetting.PhoneNumber;
-                                model.MainPractice.Fax = data[0].Dbdetail.Dbdetail.PracticeSetting.Fax;
+                                model.MainPractice.Address111 = data[0].PracticeSetting.AddressLine1 == null ? data[0].PracticeSetting.AddressLine2 : data[0].PracticeSetting.AddressLine1;
+                                model.MainPractice.City = data[0].Dbdetail.City.Name!;
+                                model.MainPractice.State = data[0].Dbdetail.Dbdetail.StateName;
+                                model.MainPractice.Zip = data[0].PracticeSetting.Zip;
+                                model.MainPractice.Country = data[0].PracticeSetting.Country;
+                                model.MainPractice.Phone = data[0].PracticeSetting.PhoneNumber;
+                                model.MainPractice.Fax = data[0].PracticeSetting.Fax;
                                 model.MainPractice.ApplicationVersionNumber = "";
                                 model.MainPractice.DbServer = data[0].Dbdetail.Dbdetail.Dbdetail.ConnectionString;
                                 datamigrationsave(pracType, parentpracticeId, maindb, data, model);

@@ -13,24 +13,18 @@ using System.Net.Mail;
 using System.Security.Claims;
 using System.Text;
 using System.Threading.Tasks;
-using VC_API_Main.Service.Abstractions;
 using VC_BusinessAccessLayer.Models.Common;
 using VC_BusinessAccessLayer.Models.MainDb;
 using VC_BusinessAccessLayer.ViewModels.Common;
 using VC_BusinessAccessLayer.ViewModels.Main;
-using VC_CommonMethod.CommonDataModel.Abstractions;
 using VC_CommonMethod.MiddelWare.ResponseData;
 using VC_CommonMethod.Model;
-using VC_CommonMethod.Settings;
-using VC_DataAccessLayer.DatabaseContext;
 using GartaTra.Repository.Abstractions;
-using VC_BusinessAccessLayer.ViewModels.ClientDb;
 using Dapper;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Configuration;
 using Microsoft.IdentityModel.Tokens;
 using VC_BusinessAccessLayer.Models.ClientDb;
-using VC_BusinessAccessLayer.Models.ClientSP;
 
 namespace GartaTra.Repository.Implementations
 {
@@ -38,6 +32,24 @@ namespace GartaTra.Repository.Implementations
     {
         public async Task<ResponseModel> Login(LoginVM model)
         {
+            var user = await _userManager.FindByEmailAsync(model.Email);
+            if (user is not null && !user.Active)
+            {
+                return ResponseData.FailedResponse($"('{model.Email}' is currently deactivated!)")!;
+            }
+
+            if (user is not null && await _userManager.CheckPasswordAsync(user, model.Password))
+            {
+                var getPurchaseDate = new MainSubscription();
+                if (getPurchaseDate != null)
+                {
+                    if ((getPurchaseDate.StartDate >= DateTime.Now || getPurchaseDate.EndDate >= DateTime.Now))
+                    {
+                        return ResponseData.FailedResponse($"Subscription expired. Please contact to administrator!")!;
+                    }
+                }
+            }
+
             // The client sends the password AES-encrypted, so it is decrypted before it is handed
             // to the sign-in manager.
             var password = AESEncrytDecrypt.DecryptStringAES(model.Password);
