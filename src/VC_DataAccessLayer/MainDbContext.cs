@@ -17,5 +17,12 @@ namespace VC_DataAccessLayer
         public DbSet<StateLookup> StateLookup { get; set; }
         public DbSet<City> City { get; set; }
         public DbSet<PracticeSetting> PracticeSetting { get; set; }
+
+        protected override void OnModelCreating(ModelBuilder builder)
+        {
+            base.OnModelCreating(builder);
+            // Registration sends the new user's Id as null; the key is generated when the user is added.
+            builder.Entity<MainAuthIdentityCustom>().Property(u => u.Id).ValueGeneratedOnAdd();
+        }
     }
 }

@@ -17,26 +17,16 @@ internal sealed record ColumnType(SqlType Type, byte Scale = 0)
     public static ColumnType? FromName(string? name)
     {
         if (string.IsNullOrWhiteSpace(name))
-        {
             return null;
-        }
         var m = Regex.Match(name.ToLowerInvariant(), @"^\s*\[?(\w+)\]?\s*(?:\(\s*\d+\s*,\s*(\d+))?");
         return m.Groups[1].Value switch
         {
-            "bit" => new(SqlType.Bit),
-            "tinyint" => new(SqlType.TinyInt),
-            "smallint" => new(SqlType.SmallInt),
-            "int" or "integer" => new(SqlType.Int),
-            "bigint" => new(SqlType.BigInt),
-            "float" or "real" or "double" => new(SqlType.Float),
+            "bit" => new(SqlType.Bit), "tinyint" => new(SqlType.TinyInt), "smallint" => new(SqlType.SmallInt),
+            "int" or "integer" => new(SqlType.Int), "bigint" => new(SqlType.BigInt), "float" or "real" or "double" => new(SqlType.Float),
             "decimal" or "numeric" => new(SqlType.Decimal, (byte)(m.Groups[2].Success ? int.Parse(m.Groups[2].Value) : 255)),
-            "money" or "smallmoney" => new(SqlType.Decimal, 4),
-            "datetime" or "smalldatetime" => new(SqlType.DateTime),
-            "datetime2" => new(SqlType.DateTime2),
-            "date" => new(SqlType.Date),
-            "time" => new(SqlType.Time),
-            "datetimeoffset" => new(SqlType.DateTimeOffset),
-            "uniqueidentifier" => new(SqlType.Guid),
+            "money" or "smallmoney" => new(SqlType.Decimal, 4), "datetime" or "smalldatetime" => new(SqlType.DateTime),
+            "datetime2" => new(SqlType.DateTime2), "date" => new(SqlType.Date), "time" => new(SqlType.Time),
+            "datetimeoffset" => new(SqlType.DateTimeOffset), "uniqueidentifier" => new(SqlType.Guid),
             "binary" or "varbinary" or "image" or "blob" or "rowversion" or "timestamp" => new(SqlType.VarBinary),
             _ => new(SqlType.NVarChar),
         };
@@ -51,13 +41,11 @@ internal sealed class TdsReader(byte[] data)
     public int Pos { get; set; }
 
     public bool End => Pos >= data.Length;
-
+    public int Remaining => data.Length - Pos;
+    public byte Peek() => data[Pos];
     public byte Byte() => data[Pos++];
-
     public ushort UShort() => BinaryPrimitives.ReadUInt16LittleEndian(Bytes(2));
-
     public int Int() => BinaryPrimitives.ReadInt32LittleEndian(Bytes(4));
-
     public long Long() => BinaryPrimitives.ReadInt64LittleEndian(Bytes(8));
 
     public ReadOnlySpan<byte> Bytes(int n)
@@ -67,46 +55,26 @@ internal sealed class TdsReader(byte[] data)
     }
 
     public string Unicode(int chars) => Encoding.Unicode.GetString(Bytes(chars * 2));
-
     public string BVarChar() => Unicode(Byte());
 
-    public void SkipAllHeaders()
-    {
-        int start = Pos;
-        Pos = start + Int();
-    }
+    public void SkipAllHeaders() => Pos += BinaryPrimitives.ReadInt32LittleEndian(data.AsSpan(Pos, 4));
 
     /// <summary>Reads TYPE_INFO and a value; returns the .NET value and the T-SQL type name.</summary>
     public (object? Value, string TypeName) TypedValue()
     {
         byte t = Byte();
-        switch (t)
-        {
-            case 0x1F: return (null, "int");
-            case 0x30: return (Byte(), "tinyint");
-            case 0x32: return (Byte() != 0, "bit");
-            case 0x34: return ((short)UShort(), "smallint");
-            case 0x38: return (Int(), "int");
-            case 0x7F: return (Long(), "bigint");
-            case 0x3B: return (BitConverter.Int32BitsToSingle(Int()), "real");
-            case 0x3E: return (BitConverter.Int64BitsToDouble(Long()), "float");
-            case 0x3D: return (OldDateTime(8), "datetime");
-            case 0x3C: return (Money(8), "money");
-        }
+        if (t == 0x1F)
+            return (null, "int");
         if (t is 0xA5 or 0xA7 or 0xAD or 0xAF or 0xE7 or 0xEF)
         {
             int max = UShort();
             bool isChar = t is 0xA7 or 0xAF or 0xE7 or 0xEF;
             if (isChar)
-            {
                 Bytes(5);
-            }
             byte[]? raw = max == 0xFFFF ? Plp() : ReadShortLen();
             string name = t switch { 0xE7 or 0xEF => "nvarchar", 0xA7 or 0xAF => "varchar", _ => "varbinary" };
             if (raw == null || !isChar)
-            {
                 return (raw, name);
-            }
             return (t is 0xE7 or 0xEF ? Encoding.Unicode.GetString(raw) : Encoding.Latin1.GetString(raw), name);
         }
         byte maxLen = t is 0x28 or 0x29 or 0x2A or 0x2B ? (byte)0 : Byte();
@@ -117,9 +85,7 @@ internal sealed class TdsReader(byte[] data)
             scale = Byte();
         }
         else if (t is 0x29 or 0x2A or 0x2B)
-        {
             scale = Byte();
-        }
         int len = Byte();
         string typeName = t switch
         {
@@ -130,9 +96,7 @@ internal sealed class TdsReader(byte[] data)
             _ => throw new NotSupportedException($"TDS type 0x{t:X2} is not supported by the stand-in"),
         };
         if (len == 0)
-        {
             return (null, typeName);
-        }
         object value = t switch
         {
             0x26 => len switch { 1 => (object)Byte(), 2 => (short)UShort(), 4 => Int(), _ => Long() },
@@ -155,9 +119,7 @@ internal sealed class TdsReader(byte[] data)
         long v = 0;
         var b = Bytes(n);
         for (int i = n - 1; i >= 0; i--)
-        {
             v = (v << 8) | b[i];
-        }
         return v;
     }
 
@@ -178,20 +140,11 @@ internal sealed class TdsReader(byte[] data)
         return positive ? v : -v;
     }
 
-    private decimal Money(int len)
-    {
-        long v = len == 4 ? Int() : ((long)Int() << 32) | (uint)Int();
-        return v / 10000m;
-    }
+    private decimal Money(int len) => (len == 4 ? Int() : ((long)Int() << 32) | (uint)Int()) / 10000m;
 
-    private DateTime OldDateTime(int len)
-    {
-        if (len == 4)
-        {
-            return Base1900.AddDays(UShort()).AddMinutes(UShort());
-        }
-        return Base1900.AddDays(Int()).AddMilliseconds(Math.Round((uint)Int() / 0.3));
-    }
+    private DateTime OldDateTime(int len) => len == 4
+        ? Base1900.AddDays(UShort()).AddMinutes(UShort())
+        : Base1900.AddDays(Int()).AddMilliseconds(Math.Round((uint)Int() / 0.3));
 
     private byte[]? ReadShortLen()
     {
@@ -203,14 +156,10 @@ internal sealed class TdsReader(byte[] data)
     {
         ulong total = (ulong)Long();
         if (total == ulong.MaxValue)
-        {
             return null;
-        }
         var ms = new MemoryStream();
         for (int chunk = Int(); chunk != 0; chunk = Int())
-        {
             ms.Write(Bytes(chunk));
-        }
         return ms.ToArray();
     }
 }
@@ -220,31 +169,11 @@ internal sealed class TdsWriter
 {
     private static readonly byte[] Collation = [0x09, 0x04, 0xD0, 0x00, 0x34];
     private readonly MemoryStream ms = new();
-
     public void Byte(byte b) => ms.WriteByte(b);
-
     public void Bytes(ReadOnlySpan<byte> b) => ms.Write(b);
-
-    public void UShort(int v)
-    {
-        Span<byte> s = stackalloc byte[2];
-        BinaryPrimitives.WriteUInt16LittleEndian(s, (ushort)v);
-        ms.Write(s);
-    }
-
-    public void Int(int v)
-    {
-        Span<byte> s = stackalloc byte[4];
-        BinaryPrimitives.WriteInt32LittleEndian(s, v);
-        ms.Write(s);
-    }
-
-    public void Long(long v)
-    {
-        Span<byte> s = stackalloc byte[8];
-        BinaryPrimitives.WriteInt64LittleEndian(s, v);
-        ms.Write(s);
-    }
+    public void UShort(int v) => Bytes(BitConverter.GetBytes((ushort)v));
+    public void Int(int v) => Bytes(BitConverter.GetBytes(v));
+    public void Long(long v) => Bytes(BitConverter.GetBytes(v));
 
     public void BVarChar(string s)
     {
@@ -327,11 +256,11 @@ internal sealed class TdsWriter
         w.Int(1);
     });
 
-    public void Done(byte token, int status, long count)
+    public void Done(byte token, int status, long count, int command = 0xC1)
     {
         Byte(token);
         UShort(status);
-        UShort(0xC1);
+        UShort(command);
         Long(count);
     }
 
@@ -452,7 +381,6 @@ internal sealed class TdsWriter
     }
 
     private void Ticks(long t) => Bytes(BitConverter.GetBytes(t).AsSpan(0, 5));
-
     private void Days(DateTime dt) => Bytes(BitConverter.GetBytes((int)(dt.Ticks / TimeSpan.TicksPerDay)).AsSpan(0, 3));
 }
 

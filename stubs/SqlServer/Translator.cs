@@ -1,5 +1,5 @@
 // Stand-in for Microsoft SQL Server: tokenizes T-SQL and rewrites the subset the project sends into SQLite SQL.
-using System.Text;
+using System.Text.RegularExpressions;
 
 namespace SqlServerStandIn;
 
@@ -11,11 +11,8 @@ internal enum Tk
 internal sealed record Token(Tk Kind, string Text, int Start = 0, int End = 0)
 {
     public bool Is(params string[] words) => Kind == Tk.Word && words.Any(w => string.Equals(Bare, w, StringComparison.OrdinalIgnoreCase));
-
     public bool IsSym(string s) => Kind == Tk.Sym && Text == s;
-
     public string Bare => Text.StartsWith('[') ? Text[1..^1] : Text;
-
     public string Sql => Kind == Tk.Str ? "'" + Text.Replace("'", "''") + "'" : Text;
 }
 
@@ -28,78 +25,22 @@ internal static class Translator
     private static readonly string[] DateTypes = ["date", "datetime", "datetime2", "smalldatetime", "time", "datetimeoffset", "uniqueidentifier"];
     private static readonly string[] TextTypes = ["char", "nchar", "varchar", "nvarchar", "text", "ntext", "sysname", "uniqueidentifier", "xml"];
 
+    private static readonly Regex Lexer = new(
+        @"\s+|--[^\n]*|/\*.*?\*/|(?<s>[Nn]?'(?:[^']|'')*')|(?<b>\[[^\]]*\]|""[^""]*"")|(?<v>@@?[\w@#$]+)|(?<w>[\p{L}_#][\w#$]*)|(?<n>\d+(?:\.\d*)?|\.\d+)|(?<o><>|<=|>=|!=|\|\||\+=|.)",
+        RegexOptions.Singleline);
+
     public static List<Token> Tokenize(string s)
     {
         var list = new List<Token>();
-        int i = 0;
-        while (i < s.Length)
+        foreach (Match m in Lexer.Matches(s))
         {
-            char c = s[i];
-            char n = i + 1 < s.Length ? s[i + 1] : '\0';
-            int start = i;
-            if (char.IsWhiteSpace(c))
-            {
-                i++;
-            }
-            else if (c == '-' && n == '-')
-            {
-                i = s.IndexOf('\n', i) is var e && e < 0 ? s.Length : e;
-            }
-            else if (c == '/' && n == '*')
-            {
-                i = s.IndexOf("*/", i + 2, StringComparison.Ordinal) is var e && e < 0 ? s.Length : e + 2;
-            }
-            else if (c == '\'' || (c is 'N' or 'n' && n == '\''))
-            {
-                i = c == '\'' ? i + 1 : i + 2;
-                var sb = new StringBuilder();
-                while (i < s.Length)
-                {
-                    if (s[i] == '\'' && i + 1 < s.Length && s[i + 1] == '\'')
-                    {
-                        sb.Append('\'');
-                        i += 2;
-                    }
-                    else if (s[i] == '\'')
-                    {
-                        break;
-                    }
-                    else
-                    {
-                        sb.Append(s[i++]);
-                    }
-                }
-                i++;
-                list.Add(new(Tk.Str, sb.ToString(), start, i));
-            }
-            else if (c is '[' or '"')
-            {
-                i = s.IndexOf(c == '[' ? ']' : '"', i + 1) + 1;
-                list.Add(new(Tk.Word, "[" + s[(start + 1)..(i - 1)] + "]", start, i));
-            }
-            else if (c == '@' || char.IsLetter(c) || c is '_' or '#')
-            {
-                i++;
-                while (i < s.Length && (char.IsLetterOrDigit(s[i]) || s[i] is '_' or '@' or '#' or '$'))
-                {
-                    i++;
-                }
-                list.Add(new(c == '@' ? Tk.Var : Tk.Word, s[start..i], start, i));
-            }
-            else if (char.IsDigit(c) || (c == '.' && char.IsDigit(n)))
-            {
-                while (i < s.Length && (char.IsDigit(s[i]) || s[i] == '.'))
-                {
-                    i++;
-                }
-                list.Add(new(Tk.Num, s[start..i], start, i));
-            }
-            else
-            {
-                string two = s.Substring(i, Math.Min(2, s.Length - i));
-                i += two is "<>" or "<=" or ">=" or "!=" or "||" or "+=" ? 2 : 1;
-                list.Add(new(Tk.Sym, s[start..i], start, i));
-            }
+            int start = m.Index, end = m.Index + m.Length;
+            if (m.Groups["s"].Success)
+                list.Add(new(Tk.Str, m.Value[(m.Value.IndexOf('\'') + 1)..^1].Replace("''", "'"), start, end));
+            else if (m.Groups["b"].Success)
+                list.Add(new(Tk.Word, "[" + m.Value[1..^1] + "]", start, end));
+            else if (m.Groups["v"].Success || m.Groups["w"].Success || m.Groups["n"].Success || m.Groups["o"].Success)
+                list.Add(new(m.Groups["v"].Success ? Tk.Var : m.Groups["w"].Success ? Tk.Word : m.Groups["n"].Success ? Tk.Num : Tk.Sym, m.Value, start, end));
         }
         return list;
     }
@@ -111,9 +52,7 @@ internal static class Translator
         {
             depth += t[i].IsSym("(") ? 1 : t[i].IsSym(")") ? -1 : 0;
             if (depth == 0)
-            {
                 return i;
-            }
         }
         return t.Count - 1;
     }
@@ -127,13 +66,9 @@ internal static class Translator
         {
             depth += t[i].IsSym("(") ? 1 : t[i].IsSym(")") ? -1 : 0;
             if (depth == 0 && t[i].IsSym(","))
-            {
                 parts.Add(new());
-            }
             else
-            {
                 parts[^1].Add(t[i]);
-            }
         }
         return parts;
     }
@@ -164,13 +99,9 @@ internal static class Translator
                 i--;
             }
             else if (k.Kind == Tk.Word && next != null && next.IsSym(".") && s.DatabaseExists(k.Bare))
-            {
                 t[i] = new(Tk.Word, s.SchemaFor(k.Bare));
-            }
             else if (k.Is("isnull") && next != null && next.IsSym("("))
-            {
                 t[i] = new(Tk.Word, "ifnull");
-            }
             else if (k.Is("OBJECT_ID", "DB_ID") && next != null && next.IsSym("(") && i + 2 < t.Count && t[i + 2].Kind == Tk.Str)
             {
                 bool found = k.Is("DB_ID") ? s.DatabaseExists(t[i + 2].Text) : s.ObjectExists(t[i + 2].Text);
@@ -187,22 +118,16 @@ internal static class Translator
                 t[i] = new(Tk.Word, v);
             }
             else if (k.Kind == Tk.Var)
-            {
                 t[i] = k with { Text = k.Text.ToLowerInvariant() };
-            }
             else if (k.Is("SCOPE_IDENTITY", "IDENT_CURRENT") && next != null && next.IsSym("("))
             {
                 t.RemoveRange(i, Close(t, i + 1) - i + 1);
                 t.Insert(i, new(Tk.Word, "last_insert_rowid()"));
             }
             else if (k.Is("MAX") && i > 1 && t[i - 1].IsSym("(") && t[i - 2].Is("varchar", "nvarchar", "varbinary"))
-            {
                 t[i] = new(Tk.Num, "-1");
-            }
             else if (k.Is("DATEADD", "DATEDIFF", "DATEPART", "DATENAME") && next != null && next.IsSym("(") && i + 2 < t.Count && t[i + 2].Kind == Tk.Word)
-            {
                 t[i + 2] = new(Tk.Str, t[i + 2].Bare.ToLowerInvariant());
-            }
             else if (k.Is("CONVERT") && next != null && next.IsSym("("))
             {
                 int close = Close(t, i + 1);
@@ -217,9 +142,7 @@ internal static class Translator
                 i--;
             }
             else if (k.IsSym("+") && i > 0 && next != null && (IsString(t[i - 1], isStringVar) || IsString(next, isStringVar)))
-            {
                 t[i] = new(Tk.Sym, "||");
-            }
         }
         var hints = SelectHints(t);
         for (int i = 0; i < t.Count; i++)
@@ -228,9 +151,7 @@ internal static class Translator
             {
                 t[i + 1] = new(Tk.Word, "TEXT");
                 if (i + 2 < t.Count && t[i + 2].IsSym("("))
-                {
                     t.RemoveRange(i + 2, Close(t, i + 2) - i - 1);
-                }
             }
             else if (t[i].Is("TOP") && i > 0 && t[i - 1].Is("SELECT", "DISTINCT"))
             {
@@ -280,18 +201,12 @@ internal static class Translator
                 t.Add(new(Tk.Word, "RETURNING " + Join(clause)));
             }
             else if (t[i].Is("CLUSTERED", "NONCLUSTERED"))
-            {
                 t.RemoveAt(i--);
-            }
             else if (t[i].Is("ADD") && i > 2 && t[0].Is("ALTER") && t[1].Is("TABLE") && !t[i + 1].Is("COLUMN", "CONSTRAINT"))
-            {
                 t.Insert(i + 1, new(Tk.Word, "COLUMN"));
-            }
         }
         if (t.Count > 2 && t[0].Is("CREATE") && t[1].Is("TABLE"))
-        {
             t = CreateTable(t, s, identities);
-        }
         return new Translated(Join(t), hints, identities);
     }
 
@@ -302,17 +217,13 @@ internal static class Translator
     {
         var hints = new List<ColumnType?>();
         if (t.Count == 0 || !t[0].Is("SELECT"))
-        {
             return hints;
-        }
         int depth = 0, end = 1;
         for (; end < t.Count; end++)
         {
             depth += t[end].IsSym("(") ? 1 : t[end].IsSym(")") ? -1 : 0;
             if (depth == 0 && t[end].Is("FROM", "WHERE", "UNION", "ORDER", "GROUP"))
-            {
                 break;
-            }
         }
         foreach (var item in SplitCommas(t, 1, end))
         {
@@ -336,15 +247,11 @@ internal static class Translator
         foreach (var item in items)
         {
             if (item.Count == 0)
-            {
                 continue;
-            }
             if (item[0].Is("CONSTRAINT", "PRIMARY", "UNIQUE", "FOREIGN", "CHECK", "INDEX"))
             {
                 if (hasIdentity && item.Any(x => x.Is("PRIMARY")) || item[0].Is("INDEX"))
-                {
                     continue;
-                }
                 int with = item.FindIndex(x => x.Is("WITH"));
                 result.AddRange(with > 0 ? item.GetRange(0, with) : item);
             }
@@ -357,15 +264,11 @@ internal static class Translator
             {
                 int collate = item.FindIndex(x => x.Is("COLLATE"));
                 if (collate > 0)
-                {
                     item.RemoveRange(collate, 2);
-                }
                 int typeEnd = item.Count > 2 && item[2].IsSym("(") ? Close(item, 2) + 1 : 2;
                 item.RemoveAll(x => x.Is("ROWGUIDCOL", "SPARSE"));
                 if (item[1].Is(TextTypes))
-                {
                     item.Insert(Math.Min(typeEnd, item.Count), new(Tk.Word, "COLLATE NOCASE"));
-                }
                 result.AddRange(item);
             }
             result.Add(new(Tk.Sym, ","));
