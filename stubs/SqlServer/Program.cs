@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
 using Microsoft.Data.Sqlite;
-using SQLitePCL;
 
 namespace SqlServerStandIn
 {
@@ -60,16 +59,10 @@ namespace SqlServerStandIn
                 using var conn = new SqliteConnection($"Data Source={file};Pooling=False");
                 conn.Open();
                 using var cmd = conn.CreateCommand();
-                cmd.CommandText = "SELECT tbl || '.' || col, type FROM __identity WHERE EXISTS (SELECT 1 FROM sqlite_master WHERE name = '__identity')";
-                try
-                {
-                    using var reader = cmd.ExecuteReader();
-                    while (reader.Read())
-                        server.IdentityTypes[reader.GetString(0)] = reader.GetString(1);
-                }
-                catch (SqliteException)
-                {
-                }
+                cmd.CommandText = "SELECT col, type FROM __identity";
+                using var reader = cmd.ExecuteReader();
+                while (reader.Read())
+                    server.IdentityTypes[reader.GetString(0)] = reader.GetString(1);
             }
             foreach (var path in scriptPaths)
             {
@@ -85,21 +78,15 @@ namespace SqlServerStandIn
         public void Dispose() => listener.Stop();
         internal string PathOf(string database) => Path.Combine(folder, database + ".db");
 
+        /// <summary>Makes a database file with the stand-in's own tables: procedure texts and identity column types.</summary>
         internal void CreateDatabase(string name)
         {
             using var conn = new SqliteConnection($"Data Source={PathOf(name)};Pooling=False");
             conn.Open();
             using var cmd = conn.CreateCommand();
-            cmd.CommandText = "PRAGMA journal_mode=WAL";
+            cmd.CommandText = "PRAGMA journal_mode=WAL; CREATE TABLE __procs(name TEXT PRIMARY KEY COLLATE NOCASE, source TEXT);"
+                + "CREATE TABLE __identity(col TEXT, type TEXT);";
             cmd.ExecuteNonQuery();
-        }
-
-        internal void RememberIdentity(sqlite3 db, string schema, string table, string column, string type)
-        {
-            IdentityTypes[table + "." + column] = type;
-            string sql = $"CREATE TABLE IF NOT EXISTS {schema}.__identity(tbl TEXT, col TEXT, type TEXT);"
-                + $"INSERT INTO {schema}.__identity VALUES ('{table.Replace("'", "''")}', '{column.Replace("'", "''")}', '{type}')";
-            raw.sqlite3_exec(db, sql);
         }
 
         private void Accept()
@@ -121,43 +108,14 @@ namespace SqlServerStandIn
         }
     }
 
-    /// <summary>T-SQL built-in functions that SQLite lacks.</summary>
+    /// <summary>T-SQL built-in functions that SQLite lacks (serverproperty for EF's CREATE DATABASE step).</summary>
     internal static class Functions
     {
-        private static string Now(DateTime d) => d.ToString("yyyy-MM-dd HH:mm:ss.fffffff", CultureInfo.InvariantCulture);
-
         public static void Register(SqliteConnection c)
         {
-            c.CreateFunction("getdate", () => Now(DateTime.Now), isDeterministic: false);
-            c.CreateFunction("sysdatetime", () => Now(DateTime.Now), isDeterministic: false);
-            c.CreateFunction("getutcdate", () => Now(DateTime.UtcNow), isDeterministic: false);
-            c.CreateFunction("sysutcdatetime", () => Now(DateTime.UtcNow), isDeterministic: false);
-            c.CreateFunction("sysdatetimeoffset", () => DateTimeOffset.Now.ToString("yyyy-MM-dd HH:mm:ss.fffffff zzz", CultureInfo.InvariantCulture), isDeterministic: false);
-            c.CreateFunction("newid", () => Guid.NewGuid().ToString().ToUpperInvariant(), isDeterministic: false);
+            c.CreateFunction("getdate", () => Values.ToSqlite(DateTime.Now), isDeterministic: false);
+            c.CreateFunction("sysdatetime", () => Values.ToSqlite(DateTime.Now), isDeterministic: false);
             c.CreateFunction("serverproperty", (string _) => 3L);
-            c.CreateFunction("len", (string? s) => s?.TrimEnd(' ').Length);
-            c.CreateFunction("datalength", (object? s) => s is string t ? t.Length * 2 : s is byte[] b ? b.Length : (int?)null);
-            c.CreateFunction<string?, string?, long?>("charindex", (find, s) => s == null || find == null ? null : s.IndexOf(find, StringComparison.OrdinalIgnoreCase) + 1);
-            c.CreateFunction<string?, string?, long, long?>("charindex", (find, s, start) => s == null || find == null ? null : s.IndexOf(find, (int)Math.Clamp(start - 1, 0, s.Length), StringComparison.OrdinalIgnoreCase) + 1);
-            c.CreateFunction("left", (string? s, long n) => s?[..(int)Math.Min(n, s.Length)]);
-            c.CreateFunction("right", (string? s, long n) => s?[^(int)Math.Min(n, s.Length)..]);
-            c.CreateFunction("dateadd", (string part, long n, string? d) => d == null ? null : Now(Add(part, n, Values.ToDateTime(d))));
-            c.CreateFunction("datediff", (string part, string? a, string? b) => a == null || b == null ? null : Diff(part, Values.ToDateTime(a), Values.ToDateTime(b)));
         }
-
-        private static DateTime Add(string p, long n, DateTime d) => p switch
-        {
-            "year" or "yy" or "yyyy" => d.AddYears((int)n), "month" or "mm" or "m" => d.AddMonths((int)n), "week" or "wk" => d.AddDays(7 * n),
-            "day" or "dd" or "d" => d.AddDays(n), "hour" or "hh" => d.AddHours(n), "minute" or "mi" or "n" => d.AddMinutes(n),
-            "second" or "ss" or "s" => d.AddSeconds(n), _ => d.AddMilliseconds(n),
-        };
-
-        private static long? Diff(string p, DateTime a, DateTime b) => p switch
-        {
-            "year" or "yy" or "yyyy" => b.Year - a.Year, "month" or "mm" or "m" => (b.Year - a.Year) * 12 + b.Month - a.Month,
-            "day" or "dd" or "d" => (long)(b.Date - a.Date).TotalDays, "hour" or "hh" => (long)(b - a).TotalHours,
-            "minute" or "mi" or "n" => (long)(b - a).TotalMinutes, "second" or "ss" or "s" => (long)(b - a).TotalSeconds,
-            _ => (long)(b - a).TotalMilliseconds,
-        };
     }
 }

@@ -8,7 +8,7 @@ using SQLitePCL;
 
 namespace SqlServerStandIn
 {
-    internal sealed record QueryResult(List<string> Names, List<ColumnType> Types, List<object?[]> Rows);
+    internal sealed record QueryResult(List<string> Names, List<SqlType> Types, List<object?[]> Rows);
 
     internal sealed class Session(Server server, TcpClient? client) : IDisposable
     {
@@ -23,9 +23,6 @@ namespace SqlServerStandIn
         private long nextTransaction;
         private bool inRpc;
 
-        /// <summary>Text of the batch or procedure being run (CREATE PROCEDURE keeps its source from it).</summary>
-        public string Source { get; set; } = "";
-        public int TranCount => transaction == 0 ? 0 : 1;
         private sqlite3 Db => conn!.Handle!;
         private byte DoneToken => inRpc ? (byte)0xFF : (byte)0xFD;
 
@@ -93,8 +90,8 @@ namespace SqlServerStandIn
             string name = length == 0 ? "master" : r.Unicode(length);
             if (!DatabaseExists(name))
             {
-                w.Message(true, 4060, 11, $"Cannot open database \"{name}\" requested by the login. The login failed.");
-                w.Message(true, 18456, 14, "Login failed for user.");
+                w.Error(4060, 11, $"Cannot open database \"{name}\" requested by the login. The login failed.");
+                w.Error(18456, 14, "Login failed for user.");
                 w.Done(0xFD, 0x02, 0);
                 w.Send(stream!, packetSize);
                 return false;
@@ -130,7 +127,7 @@ namespace SqlServerStandIn
                 {
                     case 1:
                         r.SkipAllHeaders();
-                        RunBatch(r.Unicode((int)(r.Remaining / 2)), new Interpreter(this));
+                        new Interpreter(this).Run(Parser.Parse(r.Unicode(r.Remaining / 2)));
                         w.Done(0xFD, 0, 0);
                         break;
                     case 3:
@@ -139,7 +136,7 @@ namespace SqlServerStandIn
                         break;
                     case 14:
                         r.SkipAllHeaders();
-                        Transaction(r.UShort(), true);
+                        Transaction(r.UShort());
                         w.Done(0xFD, 0, 0);
                         break;
                     case 6:
@@ -149,7 +146,7 @@ namespace SqlServerStandIn
             }
             catch (Exception e) when (e is TsqlException or SqliteException or FormatException or InvalidCastException or OverflowException or NotSupportedException or ArgumentException or IndexOutOfRangeException or KeyNotFoundException)
             {
-                w.Message(true, e is TsqlException t ? t.Number : 50000, 16, e.Message);
+                w.Error(e is TsqlException t ? t.Number : 50000, 16, e.Message);
                 w.Done(inRpc ? (byte)0xFE : (byte)0xFD, 0x02, 0);
             }
         }
@@ -176,10 +173,10 @@ namespace SqlServerStandIn
                 int ret = 0;
                 var types = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 if (name.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase))
-                    scope = new Interpreter(this).RunDynamic(prms[0].Value, prms.Count > 1 ? prms[1].Value as string : null, prms.Skip(2).Select(p => (p.Name, p.Value)));
+                    scope = new Interpreter(this).RunDynamic(prms[0].Value, prms.Skip(2).Select(p => (p.Name, p.Value)));
                 else
                 {
-                    (ret, scope) = Interpreter.Call(this, name, prms.Select(p => (p.Name == "" ? null : p.Name, p.Value)).ToList());
+                    (ret, scope) = Interpreter.Call(this, name, prms.Select(p => (p.Name, p.Value)).ToList());
                     foreach (var p in FindProcedure(name) is { } source ? Interpreter.ParametersOf(source) : [])
                         types[p.Name] = p.Type;
                 }
@@ -188,8 +185,8 @@ namespace SqlServerStandIn
                 {
                     if (prms[i].Output && scope.Vars.TryGetValue(prms[i].Name, out var v))
                     {
-                        var type = ColumnType.FromName(types.GetValueOrDefault(prms[i].Name, prms[i].Type))!;
-                        w.ReturnValue(i, prms[i].Name, type, v.Value);
+                        var type = ColumnType.FromName(types.GetValueOrDefault(prms[i].Name, prms[i].Type))!.Value;
+                        w.ReturnValue(i, prms[i].Name, type, v);
                     }
                 }
                 w.Done(0xFE, r.End ? 0 : 1, 0);
@@ -197,41 +194,19 @@ namespace SqlServerStandIn
         }
 
         /// <summary>Transaction manager requests: 5 begin, 7 commit, 8 rollback.</summary>
-        public void Transaction(int request, bool notify)
+        private void Transaction(int request)
         {
             if (request == 5 && transaction == 0)
             {
                 Execute("BEGIN IMMEDIATE");
                 transaction = ++nextTransaction + ((long)Environment.CurrentManagedThreadId << 32);
-                if (notify)
-                    w.EnvChangeBytes(8, BitConverter.GetBytes(transaction), []);
+                w.EnvChangeBytes(8, BitConverter.GetBytes(transaction), []);
             }
             else if (request is 7 or 8 && transaction != 0)
             {
                 Execute(request == 7 ? "COMMIT" : "ROLLBACK");
-                if (notify)
-                    w.EnvChangeBytes((byte)(request == 7 ? 9 : 10), [], BitConverter.GetBytes(transaction));
+                w.EnvChangeBytes((byte)(request == 7 ? 9 : 10), [], BitConverter.GetBytes(transaction));
                 transaction = 0;
-            }
-        }
-
-        public void Savepoint(bool save, string name)
-        {
-            Execute(save ? $"SAVEPOINT [{name}]" : $"ROLLBACK TO [{name}]");
-            w.Done(DoneToken, 0x01, 0);
-        }
-
-        public void RunBatch(string sql, Interpreter scope)
-        {
-            string saved = Source;
-            Source = sql;
-            try
-            {
-                scope.Run(Parser.Parse(sql));
-            }
-            finally
-            {
-                Source = saved;
             }
         }
 
@@ -243,7 +218,7 @@ namespace SqlServerStandIn
             {
                 try
                 {
-                    RunBatch(batch, new Interpreter(this));
+                    new Interpreter(this).Run(Parser.Parse(batch));
                 }
                 catch (Exception e) when (e is TsqlException or SqliteException)
                 {
@@ -251,8 +226,6 @@ namespace SqlServerStandIn
                 }
             }
         }
-
-        public string SourceOf(int start) => Source[start..];
 
         private void Open(string name)
         {
@@ -293,31 +266,21 @@ namespace SqlServerStandIn
             return $"[{name}]";
         }
 
+        /// <summary>Whether a table of the current database exists ([dbo].[X], [X] or X).</summary>
         public bool ObjectExists(string name)
         {
-            var parts = name.Split('.').Select(p => p.Trim('[', ']', ' ')).Where(p => p.Length > 0 && !p.Equals("dbo", StringComparison.OrdinalIgnoreCase)).ToList();
-            string schema = parts.Count > 1 ? SchemaFor(parts[0]) : "main";
-            string sql = $"SELECT count(*) FROM {schema}.sqlite_master WHERE name = @n COLLATE NOCASE";
-            if (Scalar(sql, parts[^1]) is long n && n > 0)
-                return true;
-            return Scalar($"SELECT count(*) FROM {schema}.sqlite_master WHERE name = '__procs'", null) is long p && p > 0
-                && Scalar($"SELECT count(*) FROM {schema}.__procs WHERE name = @n", parts[^1]) is long q && q > 0;
+            string table = name.Split('.')[^1].Trim('[', ']');
+            return Scalar("SELECT count(*) FROM sqlite_master WHERE name = @n COLLATE NOCASE", table) is > 0L;
         }
 
+        /// <summary>Keeps a procedure's text (its tokens after the name) in the database's __procs table.</summary>
         public void SaveProcedure(string name, string source)
         {
-            Execute("CREATE TABLE IF NOT EXISTS __procs(name TEXT PRIMARY KEY COLLATE NOCASE, source TEXT)");
             Scalar("INSERT OR REPLACE INTO __procs(name, source) VALUES (@n, @s)", name, source);
             w.Done(DoneToken, 0x01, 0);
         }
 
-        public void DropProcedure(string name)
-        {
-            if (ObjectExists(name))
-                Scalar("DELETE FROM __procs WHERE name = @n", name);
-        }
-
-        public string? FindProcedure(string name) => ObjectExists("__procs") ? Scalar("SELECT source FROM __procs WHERE name = @n", name) as string : null;
+        public string? FindProcedure(string name) => Scalar("SELECT source FROM __procs WHERE name = @n", name) as string;
 
         private void Execute(string sql)
         {
@@ -338,7 +301,7 @@ namespace SqlServerStandIn
         /// <summary>Translates and runs one statement, with the scope's variables as parameters, and returns its rows.</summary>
         public QueryResult Query(List<Token> tokens, Interpreter scope)
         {
-            var tr = Translator.Translate(tokens, this, scope.IsStringVar);
+            var tr = Translator.Translate(tokens, this);
             if (raw.sqlite3_prepare_v2(Db, tr.Sql, out sqlite3_stmt stmt) != raw.SQLITE_OK)
             {
                 string message = raw.sqlite3_errmsg(Db).utf8_to_string();
@@ -349,7 +312,7 @@ namespace SqlServerStandIn
                 for (int i = 1; i <= raw.sqlite3_bind_parameter_count(stmt); i++)
                 {
                     string name = raw.sqlite3_bind_parameter_name(stmt, i).utf8_to_string();
-                    object? v = scope.Vars.TryGetValue(name, out var var) ? var.Value : throw Interpreter.Undeclared(name);
+                    object? v = scope.Vars.TryGetValue(name, out var value) ? value : throw Interpreter.Undeclared(name);
                     _ = v switch
                     {
                         null => raw.sqlite3_bind_null(stmt, i),
@@ -380,10 +343,13 @@ namespace SqlServerStandIn
                 }
                 if (rc != raw.SQLITE_DONE)
                     throw new TsqlException(rc == raw.SQLITE_CONSTRAINT ? 2627 : 50000, raw.sqlite3_errmsg(Db).utf8_to_string());
-                foreach (var (schema, table, column, type) in tr.Identities)
-                    server.RememberIdentity(Db, schema, table, column, type);
+                foreach (var (column, type) in tr.Identities)
+                {
+                    server.IdentityTypes[column] = type;
+                    Scalar("INSERT INTO __identity VALUES (@n, @s)", column, type);
+                }
                 var names = new List<string>();
-                var types = new List<ColumnType>();
+                var types = new List<SqlType>();
                 for (int i = 0; i < count; i++)
                 {
                     string name = raw.sqlite3_column_name(stmt, i).utf8_to_string();
@@ -400,17 +366,15 @@ namespace SqlServerStandIn
             }
         }
 
-        private static ColumnType TypeOf(ColumnType? declared, List<object?[]> rows, int i)
+        private static SqlType TypeOf(SqlType? declared, List<object?[]> rows, int i)
         {
             var values = rows.Select(r => r[i]).Where(v => v != null).ToList();
-            if (declared is { Type: SqlType.Decimal, Scale: 255 })
-                return declared with { Scale = (byte)values.Select(v => Convert.ToDecimal(v, CultureInfo.InvariantCulture).Scale).DefaultIfEmpty((byte)2).Max() };
             return declared ?? values.FirstOrDefault() switch
             {
-                long => values.All(v => v is long l && l is >= int.MinValue and <= int.MaxValue) ? new(SqlType.Int) : new(SqlType.BigInt),
-                double => new(SqlType.Float),
-                byte[] => new(SqlType.VarBinary),
-                _ => new(SqlType.NVarChar),
+                long => values.All(v => v is long l && l is >= int.MinValue and <= int.MaxValue) ? SqlType.Int : SqlType.BigInt,
+                double => SqlType.Float,
+                byte[] => SqlType.VarBinary,
+                _ => SqlType.NVarChar,
             };
         }
 

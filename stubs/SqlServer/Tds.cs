@@ -7,30 +7,20 @@ using System.Text.RegularExpressions;
 
 namespace SqlServerStandIn
 {
+    /// <summary>The types results come back as: those of the columns the scripts create, and of computed values.</summary>
     internal enum SqlType
     {
-        Bit, TinyInt, SmallInt, Int, BigInt, Float, Decimal, NVarChar, VarBinary, DateTime, DateTime2, Date, Time, DateTimeOffset, Guid
+        Bit, Int, BigInt, Float, NVarChar, VarBinary, DateTime2, DateTimeOffset
     }
 
-    internal sealed record ColumnType(SqlType Type, byte Scale = 0)
+    internal static class ColumnType
     {
-        public static ColumnType? FromName(string? name)
+        /// <summary>The result type for a T-SQL type name as declared, cast to or sent ("nvarchar(256)", "[bit]"); null for none.</summary>
+        public static SqlType? FromName(string? name) => name == null ? null : Regex.Match(name.ToLowerInvariant(), @"\w+").Value switch
         {
-            if (string.IsNullOrWhiteSpace(name))
-                return null;
-            var m = Regex.Match(name.ToLowerInvariant(), @"^\s*\[?(\w+)\]?\s*(?:\(\s*\d+\s*,\s*(\d+))?");
-            return m.Groups[1].Value switch
-            {
-                "bit" => new(SqlType.Bit), "tinyint" => new(SqlType.TinyInt), "smallint" => new(SqlType.SmallInt),
-                "int" or "integer" => new(SqlType.Int), "bigint" => new(SqlType.BigInt), "float" or "real" or "double" => new(SqlType.Float),
-                "decimal" or "numeric" => new(SqlType.Decimal, (byte)(m.Groups[2].Success ? int.Parse(m.Groups[2].Value) : 255)),
-                "money" or "smallmoney" => new(SqlType.Decimal, 4), "datetime" or "smalldatetime" => new(SqlType.DateTime),
-                "datetime2" => new(SqlType.DateTime2), "date" => new(SqlType.Date), "time" => new(SqlType.Time),
-                "datetimeoffset" => new(SqlType.DateTimeOffset), "uniqueidentifier" => new(SqlType.Guid),
-                "binary" or "varbinary" or "image" or "blob" or "rowversion" or "timestamp" => new(SqlType.VarBinary),
-                _ => new(SqlType.NVarChar),
-            };
-        }
+            "bit" => SqlType.Bit, "int" => SqlType.Int, "bigint" => SqlType.BigInt, "float" => SqlType.Float, "varbinary" => SqlType.VarBinary,
+            "datetime2" => SqlType.DateTime2, "datetimeoffset" => SqlType.DateTimeOffset, _ => SqlType.NVarChar,
+        };
     }
 
     /// <summary>Reads the payload of one client message.</summary>
@@ -90,7 +80,7 @@ namespace SqlServerStandIn
             string typeName = t switch
             {
                 0x26 => maxLen switch { 1 => "tinyint", 2 => "smallint", 4 => "int", _ => "bigint" },
-                0x68 => "bit", 0x6D => "float", 0x6E => "money", 0x6F => "datetime", 0x24 => "uniqueidentifier",
+                0x68 => "bit", 0x6D => "float", 0x6F => "datetime", 0x24 => "uniqueidentifier",
                 0x6A or 0x6C => $"decimal({precision},{scale})", 0x28 => "date", 0x29 => "time",
                 0x2A => "datetime2", 0x2B => "datetimeoffset",
                 _ => throw new NotSupportedException($"TDS type 0x{t:X2} is not supported by the stand-in"),
@@ -102,8 +92,7 @@ namespace SqlServerStandIn
                 0x26 => len switch { 1 => (object)Byte(), 2 => (short)UShort(), 4 => Int(), _ => Long() },
                 0x68 => Byte() != 0,
                 0x6D => len == 4 ? BitConverter.Int32BitsToSingle(Int()) : BitConverter.Int64BitsToDouble(Long()),
-                0x6E => Money(len),
-                0x6F => OldDateTime(len),
+                0x6F => Base1900.AddDays(Int()).AddMilliseconds(Math.Round((uint)Int() / 0.3)),
                 0x24 => new Guid(Bytes(16)),
                 0x6A or 0x6C => Decimal(len, scale),
                 0x28 => DateTime.MinValue.AddDays(UInt(3)),
@@ -140,12 +129,6 @@ namespace SqlServerStandIn
             return positive ? v : -v;
         }
 
-        private decimal Money(int len) => (len == 4 ? Int() : ((long)Int() << 32) | (uint)Int()) / 10000m;
-
-        private DateTime OldDateTime(int len) => len == 4
-            ? Base1900.AddDays(UShort()).AddMinutes(UShort())
-            : Base1900.AddDays(Int()).AddMilliseconds(Math.Round((uint)Int() / 0.3));
-
         private byte[]? ReadShortLen()
         {
             int n = UShort();
@@ -181,13 +164,7 @@ namespace SqlServerStandIn
             Bytes(Encoding.Unicode.GetBytes(s));
         }
 
-        public void UsVarChar(string s)
-        {
-            UShort(s.Length);
-            Bytes(Encoding.Unicode.GetBytes(s));
-        }
-
-        public void Send(Stream stream, int packetSize, byte type = 4)
+        public void Send(Stream stream, int packetSize)
         {
             var data = ms.ToArray();
             int pos = 0;
@@ -196,7 +173,7 @@ namespace SqlServerStandIn
             {
                 int n = Math.Min(packetSize - 8, data.Length - pos);
                 var packet = new byte[n + 8];
-                packet[0] = type;
+                packet[0] = 4;
                 packet[1] = (byte)(pos + n >= data.Length ? 1 : 0);
                 BinaryPrimitives.WriteUInt16BigEndian(packet.AsSpan(2), (ushort)(n + 8));
                 packet[6] = id++;
@@ -245,14 +222,15 @@ namespace SqlServerStandIn
             w.Bytes([16, 0, 0x03, 0xE8]);
         });
 
-        public void Message(bool error, int number, byte cls, string text, string proc = "") => Sized(error ? (byte)0xAA : (byte)0xAB, w =>
+        public void Error(int number, byte cls, string text) => Sized(0xAA, w =>
         {
             w.Int(number);
             w.Byte(1);
             w.Byte(cls);
-            w.UsVarChar(text);
+            w.UShort(text.Length);
+            w.Bytes(Encoding.Unicode.GetBytes(text));
             w.BVarChar("standin");
-            w.BVarChar(proc);
+            w.BVarChar("");
             w.Int(1);
         });
 
@@ -270,7 +248,7 @@ namespace SqlServerStandIn
             Int(value);
         }
 
-        public void ColMetadata(IReadOnlyList<(string Name, ColumnType Type)> columns)
+        public void ColMetadata(IReadOnlyList<(string Name, SqlType Type)> columns)
         {
             Byte(0x81);
             UShort(columns.Count);
@@ -283,7 +261,7 @@ namespace SqlServerStandIn
             }
         }
 
-        public void ReturnValue(int ordinal, string name, ColumnType type, object? value)
+        public void ReturnValue(int ordinal, string name, SqlType type, object? value)
         {
             Byte(0xAC);
             UShort(ordinal);
@@ -295,58 +273,39 @@ namespace SqlServerStandIn
             Value(type, value);
         }
 
-        public void TypeInfo(ColumnType c)
+        private void TypeInfo(SqlType type)
         {
-            switch (c.Type)
+            switch (type)
             {
                 case SqlType.Bit: Bytes([0x68, 1]); break;
-                case SqlType.TinyInt: Bytes([0x26, 1]); break;
-                case SqlType.SmallInt: Bytes([0x26, 2]); break;
                 case SqlType.Int: Bytes([0x26, 4]); break;
                 case SqlType.BigInt: Bytes([0x26, 8]); break;
                 case SqlType.Float: Bytes([0x6D, 8]); break;
-                case SqlType.Decimal: Bytes([0x6A, 17, 38, c.Scale]); break;
                 case SqlType.NVarChar: Bytes([0xE7, 0xFF, 0xFF]); Bytes(Collation); break;
                 case SqlType.VarBinary: Bytes([0xA5, 0xFF, 0xFF]); break;
-                case SqlType.DateTime: Bytes([0x6F, 8]); break;
                 case SqlType.DateTime2: Bytes([0x2A, 7]); break;
-                case SqlType.Date: Byte(0x28); break;
-                case SqlType.Time: Bytes([0x29, 7]); break;
                 case SqlType.DateTimeOffset: Bytes([0x2B, 7]); break;
-                case SqlType.Guid: Bytes([0x24, 16]); break;
             }
         }
 
         /// <summary>Writes a value held by SQLite (long, double, string, byte[] or null) as the column's type.</summary>
-        public void Value(ColumnType c, object? v)
+        public void Value(SqlType type, object? v)
         {
-            bool plp = c.Type is SqlType.NVarChar or SqlType.VarBinary;
+            bool plp = type is SqlType.NVarChar or SqlType.VarBinary;
             if (v is null or DBNull)
             {
                 Bytes(plp ? [0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF] : [0]);
                 return;
             }
             var inv = CultureInfo.InvariantCulture;
-            switch (c.Type)
+            switch (type)
             {
-                case SqlType.Bit:
-                    Bytes([1, (byte)(v is string s ? (s == "1" || s.Equals("true", StringComparison.OrdinalIgnoreCase) ? 1 : 0) : Convert.ToDouble(v, inv) != 0 ? 1 : 0)]);
-                    break;
-                case SqlType.TinyInt: Bytes([1, Convert.ToByte(v, inv)]); break;
-                case SqlType.SmallInt: Byte(2); UShort(Convert.ToInt16(v, inv)); break;
+                case SqlType.Bit: Bytes([1, (byte)(Convert.ToDouble(v, inv) != 0 ? 1 : 0)]); break;
                 case SqlType.Int: Byte(4); Int(Convert.ToInt32(v, inv)); break;
                 case SqlType.BigInt: Byte(8); Long(Convert.ToInt64(v, inv)); break;
                 case SqlType.Float: Byte(8); Long(BitConverter.DoubleToInt64Bits(Convert.ToDouble(v, inv))); break;
-                case SqlType.Decimal:
-                    decimal d = Math.Round(Convert.ToDecimal(v, inv), c.Scale);
-                    var mag = new BigInteger(Math.Abs(d) * (decimal)Math.Pow(10, c.Scale)).ToByteArray(isUnsigned: true);
-                    Byte(17);
-                    Byte((byte)(d >= 0 ? 1 : 0));
-                    Bytes(mag);
-                    Bytes(new byte[16 - mag.Length]);
-                    break;
                 case SqlType.NVarChar or SqlType.VarBinary:
-                    var bytes = v as byte[] ?? (c.Type == SqlType.NVarChar ? Encoding.Unicode.GetBytes(Convert.ToString(v, inv)!) : Encoding.UTF8.GetBytes(Convert.ToString(v, inv)!));
+                    var bytes = v as byte[] ?? (type == SqlType.NVarChar ? Encoding.Unicode : Encoding.UTF8).GetBytes(Convert.ToString(v, inv)!);
                     Long(bytes.Length);
                     if (bytes.Length > 0)
                     {
@@ -355,42 +314,27 @@ namespace SqlServerStandIn
                     }
                     Int(0);
                     break;
-                case SqlType.DateTime:
-                    var dt = Values.ToDateTime(v);
-                    Byte(8);
-                    Int((dt.Date - new DateTime(1900, 1, 1)).Days);
-                    Int((int)Math.Round(dt.TimeOfDay.TotalMilliseconds * 0.3));
-                    break;
-                case SqlType.DateTime2: Byte(8); DateTime2(Values.ToDateTime(v)); break;
-                case SqlType.Date: Byte(3); Days(Values.ToDateTime(v)); break;
-                case SqlType.Time: Byte(5); Ticks(TimeSpan.Parse(Convert.ToString(v, inv)!, inv).Ticks); break;
+                case SqlType.DateTime2: Byte(8); DateTime2(DateTime.Parse(Convert.ToString(v, inv)!, inv)); break;
                 case SqlType.DateTimeOffset:
                     var dto = DateTimeOffset.Parse(Convert.ToString(v, inv)!, inv, DateTimeStyles.AssumeUniversal);
                     Byte(10);
                     DateTime2(dto.UtcDateTime);
                     UShort((short)dto.Offset.TotalMinutes);
                     break;
-                case SqlType.Guid: Byte(16); Bytes((v is byte[] g ? new Guid(g) : Guid.Parse(Convert.ToString(v, inv)!)).ToByteArray()); break;
             }
         }
 
+        /// <summary>Time of day in 100 ns units (5 bytes), then days since 0001-01-01 (3 bytes).</summary>
         private void DateTime2(DateTime dt)
         {
-            Ticks(dt.TimeOfDay.Ticks);
-            Days(dt);
+            Bytes(BitConverter.GetBytes(dt.TimeOfDay.Ticks).AsSpan(0, 5));
+            Bytes(BitConverter.GetBytes((int)(dt.Ticks / TimeSpan.TicksPerDay)).AsSpan(0, 3));
         }
-
-        private void Ticks(long t) => Bytes(BitConverter.GetBytes(t).AsSpan(0, 5));
-        private void Days(DateTime dt) => Bytes(BitConverter.GetBytes((int)(dt.Ticks / TimeSpan.TicksPerDay)).AsSpan(0, 3));
     }
 
     /// <summary>Converts between client values, SQLite values and text.</summary>
     internal static class Values
     {
-        public static DateTime ToDateTime(object v) => v is string s
-            ? DateTime.Parse(s, CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces)
-            : DateTime.FromOADate(Convert.ToDouble(v, CultureInfo.InvariantCulture));
-
         public static object? ToSqlite(object? v) => v switch
         {
             null or DBNull => null,

@@ -26,7 +26,7 @@ namespace GartaTra.Tests
             Assert.Equal("USER", api.Execute("SELECT r.Name FROM AspNetUsers u JOIN AspNetUserRoles ur ON ur.UserId = u.Id JOIN AspNetRoles r ON r.Id = ur.RoleId WHERE u.Email = 'owner1@galmelin.local'"));
             Assert.Equal("VCA", api.Execute("SELECT mp.Code FROM MainPractice mp JOIN MainUserPractices mup ON mup.PracticeId = mp.Id JOIN AspNetUsers u ON u.Id = mup.UserId WHERE u.Email = 'owner1@galmelin.local'"));
             Assert.Equal("Account", api.Execute("SELECT PracticeType FROM GalmeLinDataMigration.dbo.DataMigrationPractice WHERE PracticeName = 'Practice of owner1@galmelin.local'"));
-            Assert.True(Directory.GetFiles(Path.Combine(api.MailboxPath, "new")).Any(f => File.ReadAllText(f).Contains("To: owner1@galmelin.local")));
+            Assert.Contains(Directory.GetFiles(Path.Combine(api.MailboxPath, "new")), f => File.ReadAllText(f).Contains("To: owner1@galmelin.local"));
 
             var practice = await ApiFixture.Read(client.PostAsJsonAsync("api/Account/Save", Account("member1@galmelin.local", "Passw0rd!", "USER")));
             Assert.Equal(HttpStatusCode.OK, practice.Status);
