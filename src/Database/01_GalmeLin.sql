@@ -205,7 +205,6 @@ CREATE TABLE [MainPractice] (
     [DbName] nvarchar(max) NULL,
     [DbServer] nvarchar(max) NULL,
     [DbDetailId] bigint NULL,
-    [ContextId] bigint NULL,
     [ImgUrl] nvarchar(max) NULL,
     [Remarks] nvarchar(max) NULL,
     [Address111] nvarchar(max) NULL,
@@ -565,14 +564,14 @@ GO
 
 -- 1 Alpha Practice (an account, default role rights), 2 Beta Practice (its child, own role rights).
 INSERT INTO MainPractice ([Code], [Name], [Email], [PracticeType], [ParentPracticeId], [Level], [NPI], [Description],
-    [DbStatus], [DbName], [DbServer], [DbDetailId], [ContextId], [ImgUrl], [Remarks], [Address111], [City], [State], [Zip],
+    [DbStatus], [DbName], [DbServer], [DbDetailId], [ImgUrl], [Remarks], [Address111], [City], [State], [Zip],
     [Country], [Phone], [Fax], [ApplicationVersionNumber], [AddedBy], [AddedDate], [InActive], [ClientId], [IsPracticeRights])
 VALUES
     (N'VCA', N'Alpha Practice', N'alpha.practice@galmelin.local', N'Account', 0, 1, N'1234567893', N'Seeded account practice',
-     N'Active', N'GalmeLinClient', N'127.0.0.1,14330', 1, 1, N'/assets/default/img', N'practice', N'100 Congress Avenue', N'Austin', N'Texas', N'78701',
+     N'Active', N'GalmeLinClient', N'127.0.0.1,14330', 1, N'/assets/default/img', N'practice', N'100 Congress Avenue', N'Austin', N'Texas', N'78701',
      N'USA', N'512-555-0100', N'512-555-0101', N'', N'seed', SYSDATETIME(), 0, 1, 0),
     (N'VCP', N'Beta Practice', N'beta.practice@galmelin.local', N'Practice', 1, 2, N'1245319599', N'Seeded child practice',
-     N'Active', N'GalmeLinClient', N'127.0.0.1,14330', 1, 1, N'/assets/default/img', N'practice', N'200 Lamar Boulevard', N'Austin', N'Texas', N'78704',
+     N'Active', N'GalmeLinClient', N'127.0.0.1,14330', 1, N'/assets/default/img', N'practice', N'200 Lamar Boulevard', N'Austin', N'Texas', N'78704',
      N'USA', N'512-555-0200', N'512-555-0201', N'', N'seed', SYSDATETIME(), 0, 1, 1);
 GO
 

@@ -25,6 +25,7 @@ namespace GartaTra.Tests
             Assert.Equal(HttpStatusCode.OK, status);
             Assert.Equal("USER", api.Execute("SELECT r.Name FROM AspNetUsers u JOIN AspNetUserRoles ur ON ur.UserId = u.Id JOIN AspNetRoles r ON r.Id = ur.RoleId WHERE u.Email = 'owner1@galmelin.local'"));
             Assert.Equal("VCA", api.Execute("SELECT mp.Code FROM MainPractice mp JOIN MainUserPractices mup ON mup.PracticeId = mp.Id JOIN AspNetUsers u ON u.Id = mup.UserId WHERE u.Email = 'owner1@galmelin.local'"));
+            Assert.Equal(1L, api.Execute("SELECT DbDetailId FROM MainPractice WHERE Email = 'owner1@galmelin.local'"));
             Assert.Equal("Account", api.Execute("SELECT PracticeType FROM GalmeLinDataMigration.dbo.DataMigrationPractice WHERE PracticeName = 'Practice of owner1@galmelin.local'"));
             Assert.Contains(Directory.GetFiles(Path.Combine(api.MailboxPath, "new")), f => File.ReadAllText(f).Contains("To: owner1@galmelin.local"));
 

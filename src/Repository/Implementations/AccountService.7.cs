@@ -67,7 +67,7 @@ namespace GartaTra.Repository.Implementations
                 PracticeCode = model.MainPractice.Code,
                 PracticeType = pracType,
                 ParentPracticeId = parentpracticeId ?? 0,
-                DbDetailId = model.MainPractice.ContextId,
+                DbDetailId = model.MainPractice.DbDetailId,
                 DbName = model.MainPractice.DbName,
                 AddedBy = model.MainPractice.AddedBy,
                 AddedDate = DateTime.Now

@@ -185,7 +185,7 @@ namespace GartaTra.Repository.Implementations
                                 model.MainPractice.ImgUrl = "/assets/default/img";
                                 model.MainPractice.Remarks = "practice";
 
-                                model.MainPractice.ContextId = data[0].Dbdetail.Dbdetail.Dbdetail.Id;
+                                model.MainPractice.DbDetailId = data[0].Dbdetail.Dbdetail.Dbdetail.Id;
                                 model.MainPractice.AddedBy = TokenData.UserEmail;
                                 model.MainPractice.AddedDate = DateTime.Now;
                                 model.MainPractice.Address111 = data[0].PracticeSetting.AddressLine1 == null ? data[0].PracticeSetting.AddressLine2 : data[0].PracticeSetting.AddressLine1;

@@ -15,7 +15,6 @@ namespace VC_BusinessAccessLayer.Models.MainDb
         public string DbName { get; set; }
         public string DbServer { get; set; }
         public long? DbDetailId { get; set; }
-        public long? ContextId { get; set; }
         public string ImgUrl { get; set; }
         public string Remarks { get; set; }
         public string Address111 { get; set; }
