@@ -6,16 +6,11 @@ using Microsoft.Extensions.Configuration;
 namespace VC_CommonMethod.Model
 {
     /// <summary>
-    /// Connection strings and plain ADO.NET helpers. Reads the same settings as the app:
-    /// appsettings.json, then environment variables.
+    /// Connection strings and plain ADO.NET helpers, on the app's settings (set at start).
     /// </summary>
     public static class CommonUtil
     {
-        internal static readonly IConfiguration Configuration = new ConfigurationBuilder()
-            .SetBasePath(AppContext.BaseDirectory)
-            .AddJsonFile("appsettings.json", optional: true)
-            .AddEnvironmentVariables()
-            .Build();
+        internal static IConfiguration Configuration { get; set; }
 
         public static string GetMainConnectionString()
         {
