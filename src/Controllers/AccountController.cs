@@ -223,7 +223,7 @@ namespace GartaTra.Controllers
 
         [Route("ResetPassword")]
         [HttpPost]
-        [Authorize]
+        [AllowAnonymous]
         public async Task<ActionResult> ResetPassword(CResetPass cReset)
         {
             ResponseModel response = await _accountService.ResetPassword(cReset);

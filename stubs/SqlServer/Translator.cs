@@ -139,6 +139,9 @@ namespace SqlServerStandIn
                     t.Add(new(Tk.Word, "RETURNING " + Join(clause)));
                 }
             }
+            // EF's ExecuteDelete: DELETE FROM [m] FROM [Table] AS [m] WHERE ... (SQLite: DELETE FROM [Table] AS [m] WHERE ...)
+            if (t.Count > 3 && t[0].Is("DELETE") && t[1].Is("FROM") && t[3].Is("FROM"))
+                t.RemoveRange(2, 2);
             if (t.Count > 2 && t[0].Is("CREATE") && t[1].Is("TABLE"))
                 t = CreateTable(t, identities);
             return new Translated(Join(t), hints, identities);

@@ -10,9 +10,9 @@ namespace GartaTra.Tests
     [Collection("api")]
     public class AccountTests(ApiFixture api)
     {
-        private static object Account(string email, string password, string role) => new
+        private static object Account(string email, string password, string role, int dbDetailId = 1) => new
         {
-            User = new { Id = (string)null, Email = email, Password = password, Roles = "USER", FirstName = "New", LastName = "Person", PracticeId = 1, DbDetailId = 1, UserType = "PMS" },
+            User = new { Id = (string)null, Email = email, Password = password, Roles = "USER", FirstName = "New", LastName = "Person", PracticeId = 1, DbDetailId = dbDetailId, UserType = "PMS" },
             MainPractice = new { Name = "Practice of " + email, Email = email },
             Role = role
         };
@@ -44,6 +44,10 @@ namespace GartaTra.Tests
             Assert.Equal(HttpStatusCode.BadRequest, weak.Status);
             Assert.Contains("Passwords must be at least 6 characters.", (string)weak.Body["ResponseMessage"]);
             Assert.Null(api.Execute("SELECT Id FROM AspNetUsers WHERE Email = 'weak@galmelin.local'"));
+            Assert.DoesNotContain(Directory.GetFiles(Path.Combine(api.MailboxPath, "new")), f => File.ReadAllText(f).Contains("To: weak@galmelin.local"));
+            var failed = await ApiFixture.Read(client.PostAsJsonAsync("api/Account/Save", Account("nodb@galmelin.local", "Passw0rd!", "Owner", 99)));
+            Assert.Equal("An error occurred while saving the record.", (string)failed.Body["ResponseMessage"]);
+            Assert.Null(api.Execute("SELECT Id FROM AspNetUsers WHERE Email = 'nodb@galmelin.local'"));
             var invalid = await client.PostAsync("api/Account/Save", new StringContent("{\"User\":{\"PracticeId\":\"one\"}}", System.Text.Encoding.UTF8, "application/json"));
             Assert.Equal(HttpStatusCode.BadRequest, invalid.StatusCode);
             Assert.Contains("PracticeId", await invalid.Content.ReadAsStringAsync());
@@ -71,9 +75,12 @@ namespace GartaTra.Tests
             var ehr = (await ApiFixture.Read(client.GetAsync("api/Account/FindUserByEmail/EHR/ehr@galmelin.local"))).Body["DataModel"];
             Assert.Equal("EHR", (string)ehr["UserType"]);
             Assert.NotNull((string)ehr["ERxId"]);
-            var unknown = await ApiFixture.Read(client.GetAsync("api/Account/FindUserByEmail/BOTH/nobody@galmelin.local"));
-            Assert.Equal(HttpStatusCode.BadRequest, unknown.Status);
-            Assert.Equal("No User found with given email", (string)unknown.Body["ResponseMessage"]);
+            foreach (string userType in new[] { "BOTH", "EHR" })
+            {
+                var unknown = await ApiFixture.Read(client.GetAsync($"api/Account/FindUserByEmail/{userType}/nobody@galmelin.local"));
+                Assert.Equal(HttpStatusCode.BadRequest, unknown.Status);
+                Assert.Equal("No User found with given email", (string)unknown.Body["ResponseMessage"]);
+            }
         }
 
         [Fact]

@@ -34,9 +34,11 @@ namespace GartaTra.Tests
         [Fact]
         public async Task LoginRefusals()
         {
-            Assert.Equal("Invalid Email Address.", (await api.Login("nobody@galmelin.local")).Body["ResponseMessage"]);
-            Assert.Equal("Due to Invalid Password. Account Blocked.", (await api.Login("blocked@galmelin.local")).Body["ResponseMessage"]);
-            Assert.Contains("is currently deactivated", (string)(await api.Login("inactive@galmelin.local")).Body["ResponseMessage"]);
+            // Unknown, blocked and deactivated accounts get the same answer as a wrong password.
+            foreach (string email in new[] { "nobody@galmelin.local", "blocked@galmelin.local", "inactive@galmelin.local" })
+            {
+                Assert.Equal("Invalid Email Address or Password.", (await api.Login(email)).Body["ResponseMessage"]);
+            }
             Assert.Equal("The password has not changed for the very first time.", (await api.Login("newuser@galmelin.local")).Body["ResponseMessage"]);
             Assert.StartsWith("This Account has been already running", (string)(await api.Login("busy@galmelin.local")).Body["ResponseMessage"]);
             var (status, body) = await api.Login("expired@galmelin.local");
@@ -54,13 +56,35 @@ namespace GartaTra.Tests
                 "Due to Invalid Password. You have 0 Attempts Left.",
                 "Due to Invalid Password. Account Blocked."
             };
-            foreach (string message in expected)
+            foreach (string note in expected)
             {
                 var (status, body) = await api.Login("lockout@galmelin.local", "Wrong0ne!");
                 Assert.Equal(HttpStatusCode.BadRequest, status);
-                Assert.Equal(message, (string)body["ResponseMessage"]);
+                Assert.Equal("Invalid Email Address or Password.", (string)body["ResponseMessage"]);
+                Assert.Equal(note, api.Execute("SELECT BlockNote FROM AspNetUsers WHERE Email = 'lockout@galmelin.local'"));
             }
-            Assert.Equal("Due to Invalid Password. Account Blocked.", (await api.Login("lockout@galmelin.local")).Body["ResponseMessage"]);
+            Assert.Equal(HttpStatusCode.BadRequest, (await api.Login("lockout@galmelin.local")).Status);
+        }
+
+        [Fact]
+        public async Task UserWithoutPracticeOrUserTypeSignsIn()
+        {
+            api.Execute("UPDATE AspNetUsers SET PracticeId = NULL, UserType = NULL WHERE Email = 'clerk@galmelin.local'");
+            try
+            {
+                var (status, body) = await api.Login("clerk@galmelin.local");
+                Assert.Equal(HttpStatusCode.OK, status);
+                var client = api.Bearer((string)body["DataModel"]["token"]);
+                Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("api/Account/GetUserInfo")).StatusCode);
+                var practiceInfo = await ApiFixture.Read(client.GetAsync("api/Account/GetUserPracticeInfo"));
+                Assert.Equal("No practices Found", (string)practiceInfo.Body["ResponseMessage"]);
+                var refreshed = await ApiFixture.Read(client.GetAsync("api/Account/RefreshToken"));
+                Assert.Equal("No practices Found", (string)refreshed.Body["ResponseMessage"]);
+            }
+            finally
+            {
+                api.Execute("UPDATE AspNetUsers SET PracticeId = 1, UserType = 'PMS' WHERE Email = 'clerk@galmelin.local'");
+            }
         }
 
         [Fact]
@@ -109,6 +133,29 @@ namespace GartaTra.Tests
             var unlinked = await ApiFixture.Read(client.GetAsync("api/Account/SwitchPractice/99"));
             Assert.Equal(HttpStatusCode.BadRequest, unlinked.Status);
             Assert.StartsWith("Unexpected Error Occurred", (string)unlinked.Body["ResponseMessage"]);
+        }
+
+        [Fact]
+        public async Task SwitchPracticeAppliesAPmsUsersOwnRights()
+        {
+            // clerk@ (UserId 3, role USER) loses Patients in Alpha Practice; with a role that has no
+            // default rights, its own active right is what it gets.
+            api.Execute("INSERT INTO AppUserRights (UserId, PracticeId, AppModuleId, IsActive, InActive) VALUES (3, 1, 2, 0, 1), (3, 1, 5, 1, 0)");
+            try
+            {
+                var client = await api.SignedIn("clerk@galmelin.local");
+                var rights = (await ApiFixture.Read(client.GetAsync("api/Account/SwitchPractice/1"))).Body["DataModel"]["UserRights"];
+                Assert.True((bool)rights["Dashboard"]);
+                Assert.Null(rights["Patients"]);
+                api.Execute("UPDATE AspNetUserRoles SET RoleId = (SELECT Id FROM AspNetRoles WHERE Name = 'ADMIN') WHERE UserId = (SELECT Id FROM AspNetUsers WHERE Email = 'clerk@galmelin.local')");
+                rights = (await ApiFixture.Read(client.GetAsync("api/Account/SwitchPractice/1"))).Body["DataModel"]["UserRights"];
+                Assert.True((bool)rights["Reports"]);
+            }
+            finally
+            {
+                api.Execute("UPDATE AspNetUserRoles SET RoleId = (SELECT Id FROM AspNetRoles WHERE Name = 'USER') WHERE UserId = (SELECT Id FROM AspNetUsers WHERE Email = 'clerk@galmelin.local')");
+                api.Execute("DELETE FROM AppUserRights WHERE UserId = 3");
+            }
         }
 
         [Fact]

@@ -69,6 +69,7 @@ namespace GartaTra.Tests
             async Task<string[]> Find(string userType) => Emails((await ApiFixture.Read(client.PostAsJsonAsync("api/Account/FindGalmeLinUsers", Criteria("USERTYPE", userType)))).Body);
             Assert.Equal(new[] { "biller@galmelin.local" }, await Find("BILLING"));
             Assert.Contains("clerk@galmelin.local", await Find("EHR"));
+            Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync("api/Account/FindGalmeLinUsers", Criteria("USERTYPE", null))).StatusCode);
         }
     }
 }

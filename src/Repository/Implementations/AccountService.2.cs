@@ -110,6 +110,10 @@ namespace GartaTra.Repository.Implementations
                 parameters.Add("@Email", Email, DbType.String, ParameterDirection.Input);
                 // Only the first returned row is used.
                 user = DapperUtility.ExecuteDapperProcedureTClient<VMUser>(sqlQueryForUser, _context_client, parameters).FirstOrDefault();
+                if (user == null)
+                {
+                    return ResponseData.NotFoundResponse("No User found with given email");
+                }
             }
 
             return ResponseData.FoundSuccessResponse(user);

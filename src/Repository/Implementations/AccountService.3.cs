@@ -178,12 +178,12 @@ namespace GartaTra.Repository.Implementations
             DynamicParameters emailParameters = new DynamicParameters();
             emailParameters.Add("pEmail", Email);
             var sUserTypeResult = DapperUtility.ExecuteDapperQueryFirstOrDefaultMain<String>("SELECT UserType FROM dbo.AspNetUsers WHERE Email = @pEmail", emailParameters);
-            if (sUserTypeResult.ToUpper() == "BILLING" || sUserTypeResult.ToUpper() == "PMS" || sUserTypeResult.ToUpper() == "BOTH")
+            if (sUserTypeResult?.ToUpper() == "BILLING" || sUserTypeResult?.ToUpper() == "PMS" || sUserTypeResult?.ToUpper() == "BOTH")
             {
                 // PM user
                 dt = CommonUtil.ExecStoreProcedureForMainDB("sp_getLoginUserInfoPMS", Parameters, CommonUtil.GetMainConnectionString());
             }
-            else if (sUserTypeResult.ToUpper() == "EHR")
+            else if (sUserTypeResult?.ToUpper() == "EHR")
             {
                 // EHR User
                 dt = CommonUtil.ExecStoreProcedure("sp_getLoginUserInfoEHR", Parameters, TokenData);
@@ -302,8 +302,8 @@ namespace GartaTra.Repository.Implementations
                     objKeyValue = SearchCriteria.Param_list[i];
                     if (objKeyValue != null)
                     {
-                        sKeyName = string.IsNullOrEmpty(objKeyValue.Key.ToString()) ? "" : objKeyValue.Key.ToString();
-                        sKeyValue = string.IsNullOrEmpty(objKeyValue.Value.ToString()) ? "" : objKeyValue.Value.ToString();
+                        sKeyName = string.IsNullOrEmpty(objKeyValue.Key) ? "" : objKeyValue.Key.ToString();
+                        sKeyValue = string.IsNullOrEmpty(objKeyValue.Value) ? "" : objKeyValue.Value.ToString();
                     }
 
                     if (sKeyName != "" && sKeyValue != "")
@@ -341,7 +341,7 @@ namespace GartaTra.Repository.Implementations
         private dynamic GenerateLoginJwtToken(string Id, string Email, MainAuthIdentityCustom appUser, string appUserRole, string contextName, string Server, long? PracticeId, string PracticeCode)
         {
 
-            String randomKey = _context_main.MainPractice.FirstOrDefault(p => p.Id == PracticeId).Code;
+            String randomKey = _context_main.MainPractice.FirstOrDefault(p => p.Id == PracticeId)?.Code ?? "";
             List<Claim> authClaims = null;
 
             if (contextName.IsNull())

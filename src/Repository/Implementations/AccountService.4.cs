@@ -270,8 +270,8 @@ namespace GartaTra.Repository.Implementations
                     user_expense_criteria = SearchCriteria.Param_list[i];
                     if (user_expense_criteria != null)
                     {
-                        key = (string.IsNullOrEmpty(user_expense_criteria.Key.ToString()) == true) ? "" : user_expense_criteria.Key.ToString().ToUpper();
-                        val = (string.IsNullOrEmpty(user_expense_criteria.Value.ToString()) == true) ? "" : user_expense_criteria.Value.ToString().ToUpper();
+                        key = (string.IsNullOrEmpty(user_expense_criteria.Key) == true) ? "" : user_expense_criteria.Key.ToString().ToUpper();
+                        val = (string.IsNullOrEmpty(user_expense_criteria.Value) == true) ? "" : user_expense_criteria.Value.ToString().ToUpper();
                     }
                     if (key != "" && val != "")
                     {
@@ -312,10 +312,14 @@ namespace GartaTra.Repository.Implementations
             var email = TokenData.UserEmail;
             var user = DapperUtility.ExecuteDapperQueryFirstOrDefaultMain<MainAuthIdentityCustom>("select * from GalmeLin.dbo.AspNetUsers where Email = @Email", new DynamicParameters(new { Email = email }));
             #region Query
-            string queryAllDBConnectionDetail = $" SELECT  mdd.Id as DbDetailId, mdd.Server, mdd.ContextName, mp.id as practiceId, mp.Code as PracticeCode FROM dbo.MainDbDetail mdd LEFT JOIN dbo.MainPractice mp ON mp.DbDetailId = mdd.id AND mp.InActive = 0 WHERE mdd.InActive = 0 AND mp.id = {user.PracticeId} ; ";
+            string queryAllDBConnectionDetail = $" SELECT  mdd.Id as DbDetailId, mdd.Server, mdd.ContextName, mp.id as practiceId, mp.Code as PracticeCode FROM dbo.MainDbDetail mdd LEFT JOIN dbo.MainPractice mp ON mp.DbDetailId = mdd.id AND mp.InActive = 0 WHERE mdd.InActive = 0 AND mp.id = @PracticeId ; ";
 
             #endregion Query
-            PracticeDataWithDbId dbConnectionList = DapperUtility.ExecuteDapperQueryFirstOrDefaultMain<PracticeDataWithDbId>(queryAllDBConnectionDetail);
+            PracticeDataWithDbId dbConnectionList = DapperUtility.ExecuteDapperQueryFirstOrDefaultMain<PracticeDataWithDbId>(queryAllDBConnectionDetail, new DynamicParameters(new { user.PracticeId }));
+            if (dbConnectionList == null)
+            {
+                return ResponseData.NotFoundResponse("No practices Found");
+            }
             var roles = _userManager.GetRolesAsync(user).Result.SingleOrDefault() ?? "None";
             var refreshToken = Guid.NewGuid().ToString();
             var tokenObj = GenerateLoginJwtToken(refreshToken, email, user, roles, dbConnectionList.ContextName, dbConnectionList.Server, dbConnectionList.PracticeId, dbConnectionList.PracticeCode.ToString());
@@ -332,7 +336,7 @@ namespace GartaTra.Repository.Implementations
             var LH = TokenData.ContextName;
             var practiceId = TokenData.PracticeId;
             var UserType=DapperUtility.ExecuteDapperQueryFirstOrDefaultMain<string>("SELECT UserType From AspNetUsers WHERE Email = @Email", new DynamicParameters(new { Email = email }));
-            Dictionary<string, bool>? RightObj = UserType.ToUpper() == "EHR" ? GetEHRUserRights(practiceId, id, false, LH) : GetPMSUserRightsNew(id, role, practiceId);
+            Dictionary<string, bool>? RightObj = UserType?.ToUpper() == "EHR" ? GetEHRUserRights(practiceId, id, false, LH) : GetPMSUserRightsNew(id, role, practiceId);
             var data = new { RightObj };
             return ResponseData.GetSuccessResponse(data);
         }
@@ -347,6 +351,12 @@ namespace GartaTra.Repository.Implementations
 
             if (user is not null)
             {
+                // The token from the reset link must be this user's and unspent, and the new
+                // password must pass identity's rules before the old one is removed.
+                if (!await _userManager.VerifyUserTokenAsync(user, _userManager.Options.Tokens.PasswordResetTokenProvider, UserManager<MainAuthIdentityCustom>.ResetPasswordTokenPurpose, cResetPass.Token ?? "") || !await IsPasswordAccepted(user, NewPassword))
+                {
+                    return ResponseData.NotFoundResponse("Password reset failed.");
+                }
                 var removePwdResult = await _userManager.RemovePasswordAsync(user);
                 if (removePwdResult.Succeeded)
                 {
@@ -365,6 +375,10 @@ namespace GartaTra.Repository.Implementations
                     {
                         return ResponseData.NotFoundResponse("Password reset failed.");
                     }
+                }
+                else
+                {
+                    return ResponseData.NotFoundResponse("Password reset failed.");
                 }
 
             }
@@ -394,6 +408,10 @@ namespace GartaTra.Repository.Implementations
                 var res = await _signInManager.PasswordSignInAsync(cChangePass.Email, OldPassword, false, false);
                 if (res.Succeeded)
                 {
+                    if (!await IsPasswordAccepted(user, NewPassword))
+                    {
+                        return ResponseData.NotFoundResponse("Password reset failed.");
+                    }
                     var removePwdResult = await _userManager.RemovePasswordAsync(user);
                     if (removePwdResult.Succeeded)
                     {
@@ -413,6 +431,10 @@ namespace GartaTra.Repository.Implementations
                             return ResponseData.NotFoundResponse("Password reset failed.");
                         }
                     }
+                    else
+                    {
+                        return ResponseData.NotFoundResponse("Password reset failed.");
+                    }
                 }
                 else
                 {
@@ -426,6 +448,20 @@ namespace GartaTra.Repository.Implementations
 
             return ResponseData.FoundSuccessResponse("Password Successfully Updated");
 
+        }
+
+        // Runs identity's password validators, so a rejected new password is refused while the
+        // old one is still in place.
+        private async Task<bool> IsPasswordAccepted(MainAuthIdentityCustom user, string password)
+        {
+            foreach (var validator in _userManager.PasswordValidators)
+            {
+                if (!(await validator.ValidateAsync(_userManager, user, password)).Succeeded)
+                {
+                    return false;
+                }
+            }
+            return true;
         }
         #endregion 
     }

@@ -38,19 +38,13 @@ namespace GartaTra.Repository.Implementations
         public ResponseModel SendPasswordResetLink(string emailTo)
         {
 
-            MainAuthIdentityCustom mainAuthIdentity = new MainAuthIdentityCustom { Email = emailTo };
             var appUser = _userManager.Users.SingleOrDefault(m => m.Email == emailTo);
             if (appUser == null)
                 return ResponseData.ErrorResponse(emailTo, "Please Enter Valid Email Address !");
-            mainAuthIdentity.Id = appUser.Id;
-            string UserRole;
-            UserRole = _userManager.GetRolesAsync(mainAuthIdentity).Result.SingleOrDefault() ?? "None";
-            var newSessionId = Guid.NewGuid().ToString();
-            MainDbDetail mainDbDetail = _context_main.MainDbDetail.Where(u => u.Id == appUser.DbDetailId).FirstOrDefault();
-            var practiceDetail = _context_main.MainPractice.Where(p => p.Id == appUser.PracticeId).Select(p => new { Code = p.Code }).FirstOrDefault();
 
-
-            var token = GenerateLoginJwtToken(newSessionId, emailTo, appUser, UserRole, mainDbDetail.ContextName, mainDbDetail.Server, appUser.PracticeId, practiceDetail.Code);
+            // The link carries identity's password reset token, good for ResetPassword of this user
+            // only and spent once the password changes; it signs nobody in.
+            var token = _userManager.GeneratePasswordResetTokenAsync(appUser).Result;
 
             #region Bind Url
             token = Encrypt.EncryptString(token.ToString(), _configuration["KeySettings:Pass"]);
@@ -102,8 +96,8 @@ namespace GartaTra.Repository.Implementations
 
         private void SendEmail(string subject, string body, string emailTo, string From, string Host, string Port, string UserName, string Password)
         {
-            MailMessage mailMessage = new MailMessage();
-            SmtpClient smtpClient = new SmtpClient();
+            using MailMessage mailMessage = new MailMessage();
+            using SmtpClient smtpClient = new SmtpClient();
             string sendresponsefrommail = string.Empty;
             MailAddress fromMail = new MailAddress(From);
             mailMessage.From = fromMail;
@@ -152,7 +146,7 @@ namespace GartaTra.Repository.Implementations
                 token = Convert.ToBase64String(encodeTokenByte);
                 #endregion
                 long loginId = SaveUserLoginLog(currentLoginUser.Email, currentLoginUser.PracticeId);
-                if (currentLoginUser.UserType.ToUpper() == "EHR")
+                if (currentLoginUser.UserType?.ToUpper() == "EHR")
                 {
                     var result = GetEHRUserRights(currentLoginUser.PracticeId, currentLoginUser.UserId ,false,dbDetail.ContextName);
                     var res = new { AuthToken = token, loginId = loginId , UserRights = result , TimeOut = currentLoginUser.TimeOut};
@@ -160,7 +154,7 @@ namespace GartaTra.Repository.Implementations
                 }
                 else
                 {
-                    var result = GetPMSUserRights(currentLoginUser.UserId.ToString(),UserRole,currentLoginUser.PracticeId);
+                    var result = GetPMSUserRights(currentLoginUser.Id,UserRole,currentLoginUser.PracticeId);
                     var res = new { AuthToken = token, loginId = loginId , UserRights = result , TimeOut = currentLoginUser.TimeOut};
                     return ResponseData.GetSuccessResponse(res, "");
 
@@ -209,7 +203,7 @@ namespace GartaTra.Repository.Implementations
                     DynamicParameters parameters = new DynamicParameters();
                     parameters.Add("@UserRole", RoleId);
                     List<AppModulesDefaultRoleRights> defaultRoleRights = dc.Query<AppModulesDefaultRoleRights>(Query1, param: parameters).ToList();
-                    Query2 = " SELECT aurole.roleid, aur.appmoduleid, aur.addedby, aur.addeddate, aur.inactive, am.Value  FROM appuserrights aur WITH(NOLOCK)  Join aspnetusers aspusers WITH(NOLOCK) on aur.userid=aspusers.userid  join AspNetUserRoles aurole WITH(NOLOCK) on aspusers.id =aurole.userid  join [GalmeLinCommon].dbo.AppModules am WITH(NOLOCK) on aur.appmoduleid = am.id   where ( aspusers.Id = @UserId and aur.Practiceid=@PracticeId) ";
+                    Query2 = " SELECT aurole.roleid, aur.appmoduleid, aur.IsActive, aur.addedby, aur.addeddate, aur.inactive, am.Value  FROM appuserrights aur WITH(NOLOCK)  Join aspnetusers aspusers WITH(NOLOCK) on aur.userid=aspusers.userid  join AspNetUserRoles aurole WITH(NOLOCK) on aspusers.id =aurole.userid  join [GalmeLinCommon].dbo.AppModules am WITH(NOLOCK) on aur.appmoduleid = am.id   where ( aspusers.Id = @UserId and aur.Practiceid=@PracticeId) ";
                     DynamicParameters parameters1 = new DynamicParameters();
                     parameters1.Add("@UserId", UserId);
                     parameters1.Add("@PracticeId", PracticeId);
@@ -250,7 +244,7 @@ namespace GartaTra.Repository.Implementations
                     parameters.Add("@UserRole", RoleId);
                     parameters.Add("@PracticeId", PracticeId);
                     List<AppModulesPracticeRoleRights> practiceRoleRights = dc.Query<AppModulesPracticeRoleRights>(Query1, param: parameters).ToList();
-                    Query2 = " SELECT aurole.roleid, aur.appmoduleid, aur.addedby, aur.addeddate, aur.inactive, am.Value  FROM appuserrights aur WITH(NOLOCK)  Join aspnetusers aspusers WITH(NOLOCK) on aur.userid=aspusers.userid  join AspNetUserRoles aurole WITH(NOLOCK) on aspusers.id =aurole.userid  join [GalmeLinCommon].dbo.AppModules am WITH(NOLOCK) on aur.appmoduleid = am.id   where ( aspusers.Id = @UserId and aur.Practiceid=@PracticeId )";
+                    Query2 = " SELECT aurole.roleid, aur.appmoduleid, aur.IsActive, aur.addedby, aur.addeddate, aur.inactive, am.Value  FROM appuserrights aur WITH(NOLOCK)  Join aspnetusers aspusers WITH(NOLOCK) on aur.userid=aspusers.userid  join AspNetUserRoles aurole WITH(NOLOCK) on aspusers.id =aurole.userid  join [GalmeLinCommon].dbo.AppModules am WITH(NOLOCK) on aur.appmoduleid = am.id   where ( aspusers.Id = @UserId and aur.Practiceid=@PracticeId )";
                     DynamicParameters parameters1 = new DynamicParameters();
                     parameters1.Add("@UserId", UserId);
                     parameters1.Add("@PracticeId", PracticeId);

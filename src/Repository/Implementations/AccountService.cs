@@ -113,7 +113,7 @@ namespace GartaTra.Repository.Implementations
 
 
 
-                        VC_CommonMethod.Model.Email.SendEmail.SendEmailMessage(user.Email, "User Account", htmlbody!, "Account Created", model.User.Email);
+                        if (result.Succeeded) VC_CommonMethod.Model.Email.SendEmail.SendEmailMessage(user.Email, "User Account", htmlbody!, "Account Created", model.User.Email);
 
 
 
@@ -286,7 +286,7 @@ namespace GartaTra.Repository.Implementations
 
                 return ResponseData.InsertResponse(checkUser);
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 if (isNewRec && newUser != null)
                 {
@@ -298,7 +298,7 @@ namespace GartaTra.Repository.Implementations
                     await _userManager.DeleteAsync(newUser);
                 }
 
-                return ResponseData.ErrorResponse(StaticResources.DbErrorRecord, e.ToString())!;
+                return ResponseData.FailedResponse(StaticResources.DbErrorRecord)!;
             }
         }
 
@@ -357,6 +357,10 @@ namespace GartaTra.Repository.Implementations
 												WHERE u.Email = @pEmail ";
 
             var UserPractice = con.Query(sqlLoadPractice, new { pEmail = email }).FirstOrDefault();
+            if (UserPractice == null)
+            {
+                return ResponseData.NotFoundResponse("No practices Found");
+            }
 
             string userId = UserPractice.UserId;
 

@@ -35,7 +35,7 @@ namespace GartaTra.Repository.Implementations
             var user = await _userManager.FindByEmailAsync(model.Email);
             if (user is not null && !user.Active)
             {
-                return ResponseData.FailedResponse($"('{model.Email}' is currently deactivated!)")!;
+                return ResponseData.ErrorResponse(model, "Invalid Email Address or Password.");
             }
 
             if (user is not null && await _userManager.CheckPasswordAsync(user, model.Password))
@@ -105,7 +105,7 @@ namespace GartaTra.Repository.Implementations
 
                                     Guid refreshToken = Guid.NewGuid();
                                     string refreshToken2 = refreshToken.ToString();
-                                    var token = GenerateLoginJwtToken(refreshToken2, model.Email, appUser, roleName, dbDetail.ContextName, dbDetail.Server, appUser.PracticeId, practiceCode.Code);
+                                    var token = GenerateLoginJwtToken(refreshToken2, model.Email, appUser, roleName, dbDetail.ContextName, dbDetail.Server, appUser.PracticeId, practiceCode?.Code);
                                     // The JWT is encrypted with the configured key, then the UTF-8
                                     // bytes are Base64-encoded; that Base64 string is what the
                                     // client receives as "token".
@@ -117,7 +117,7 @@ namespace GartaTra.Repository.Implementations
                                     long LogId = SaveUserLoginLog(model.Email, appUser.PracticeId);
                                     // EHR users get rights from the practice database; every other
                                     // user type gets PMS rights based on the role.
-                                    if (appUser.UserType.ToUpper() == "EHR")
+                                    if (appUser.UserType?.ToUpper() == "EHR")
                                     {
                                         Dictionary<string, bool> EhrUserRights = GetEHRUserRights(appUser.PracticeId, appUser.UserId, false, dbDetail.ContextName);
                                         var cData = new
@@ -131,9 +131,8 @@ namespace GartaTra.Repository.Implementations
                                     }
                                     else
                                     {
-                                        // PracticeId is nullable here, and .Value throws if it is
-                                        // not set.
-                                        Dictionary<string, bool> PMSUserRights =  GetPMSUserRightsNew(appUser.UserId, roleName, appUser.PracticeId.Value);
+                                        // A user without a practice gets the role's default rights.
+                                        Dictionary<string, bool> PMSUserRights =  GetPMSUserRightsNew(appUser.UserId, roleName, appUser.PracticeId ?? 0);
                                         var cData = new
                                         {
                                             token = encryptedPassword,
@@ -189,10 +188,10 @@ namespace GartaTra.Repository.Implementations
                         if (noOfAttemptLeft >= 0)
                         {
                             appUser.LogInAttempts += 1;
-                            appUser.BlockNote = "Due to Invalid Password. You have " + (noOfAttemptLeft + 1) + " Attempts Left.";
+                            appUser.BlockNote = "Due to Invalid Password. You have " + noOfAttemptLeft + " Attempts Left.";
                             _context_main.Entry(appUser).State = EntityState.Modified;
                             await _context_main.SaveChangesAsync();
-                            return ResponseData.ErrorResponse(model, "Due to Invalid Password. You have " + noOfAttemptLeft + " Attempts Left.");
+                            return ResponseData.ErrorResponse(model, "Invalid Email Address or Password.");
                         }
                         else
                         {
@@ -201,20 +200,20 @@ namespace GartaTra.Repository.Implementations
                             appUser.BlockNote = "Due to Invalid Password. Account Blocked.";
                             _context_main.Entry(appUser).State = EntityState.Modified;
                             await _context_main.SaveChangesAsync();
-                            return ResponseData.ErrorResponse(model, "Due to Invalid Password. Account Blocked.");
+                            return ResponseData.ErrorResponse(model, "Invalid Email Address or Password.");
                         }
                     }
                 }
                 else
                 {
-                    // Blocked users are told why through the stored BlockNote, and the password is
-                    // not checked at all.
-                    return ResponseData.ErrorResponse(model, appUser.BlockNote);
+                    // Blocked users get the same answer as an unknown email or a wrong password, so
+                    // the answer does not tell which accounts exist; the password is not checked.
+                    return ResponseData.ErrorResponse(model, "Invalid Email Address or Password.");
                 }
             }
             else
             {
-                return ResponseData.ErrorResponse(model, "Invalid Email Address.");
+                return ResponseData.ErrorResponse(model, "Invalid Email Address or Password.");
             }
         }
     }
