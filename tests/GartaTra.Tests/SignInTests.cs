@@ -37,9 +37,9 @@ namespace GartaTra.Tests
             // Unknown, blocked and deactivated accounts get the same answer as a wrong password.
             foreach (string email in new[] { "nobody@galmelin.local", "blocked@galmelin.local", "inactive@galmelin.local" })
             {
-                Assert.Equal("Invalid Email Address or Password.", (await api.Login(email)).Body["ResponseMessage"]);
+                Assert.Equal("Invalid Email Address or Password.", (string)(await api.Login(email)).Body["ResponseMessage"]);
             }
-            Assert.Equal("The password has not changed for the very first time.", (await api.Login("newuser@galmelin.local")).Body["ResponseMessage"]);
+            Assert.Equal("The password has not changed for the very first time.", (string)(await api.Login("newuser@galmelin.local")).Body["ResponseMessage"]);
             Assert.StartsWith("This Account has been already running", (string)(await api.Login("busy@galmelin.local")).Body["ResponseMessage"]);
             var (status, body) = await api.Login("expired@galmelin.local");
             Assert.Equal(HttpStatusCode.BadRequest, status);
