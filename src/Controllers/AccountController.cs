@@ -124,7 +124,7 @@ namespace GartaTra.Controllers
         [Authorize]
         public ActionResult FindAllUsers(CUserVM Users)
         {
-            ResponseModel response = _accountService.GetAllUser2(Users);
+            ResponseModel response = _accountService.GetAllUserList(Users);
             if (response.IsError)
             {
                 return BadRequest(response);
@@ -175,14 +175,10 @@ namespace GartaTra.Controllers
             return Ok(response);
         }
 
-        /// <summary>
-        /// Shares the method name with the action above but is a distinct overload; routing picks
-        /// it by the GetDbPractices path.
-        /// </summary>
         [Route("GetDbPractices/{Id}")]
         [HttpGet]
         [Authorize]
-        public ActionResult GetClientPractices(long Id)
+        public ActionResult GetDbPractices(long Id)
         {
             ResponseModel response = _accountService.GetDbPractices(Id);
             if (response.IsError)

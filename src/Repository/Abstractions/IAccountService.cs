@@ -30,7 +30,7 @@ namespace GartaTra.Repository.Abstractions
         DataTable GetUserLocations(TokenData tokenData);
         object GetPracticeDetail(TokenData tokenData);
         ResponseModel GetAllUser(CUserVM Users);
-        ResponseModel GetAllUser2(CUserVM Users);
+        ResponseModel GetAllUserList(CUserVM Users);
         ResponseModel CheckIncompleteUser(CUserVM users);
         ResponseModel UpdateServerLogoutTime(long id);
         ResponseModel FindUsers(VMSearchCriteria model);

@@ -123,8 +123,8 @@ namespace GartaTra.Repository.Implementations
                 // SingleOrDefault throws if the user holds more than one role; a user with no role
                 // gets "None".
                 var roleName = _userManager.GetRolesAsync(appUser).Result.SingleOrDefault() ?? "None";
-                var jti = Guid.NewGuid().ToString();
-                var result = GenerateLoginJwtToken(jti, userEmail, appUser, roleName, mainDbDetail.ContextName, mainDbDetail.Server, Id, mainPractice.Code);
+                var sessionId = Guid.NewGuid().ToString();
+                var result = GenerateLoginJwtToken(sessionId, userEmail, appUser, roleName, mainDbDetail.ContextName, mainDbDetail.Server, Id, mainPractice.Code);
                 var token = result.ToString();
                 // The token is encrypted with the configured key and then Base64-encoded from its
                 // UTF-8 bytes, so the client must reverse both steps in the opposite order.

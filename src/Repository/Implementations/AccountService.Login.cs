@@ -111,7 +111,7 @@ namespace GartaTra.Repository.Implementations
                                     // client receives as "token".
                                     token = Encrypt.EncryptString(token.ToString(), _configuration["KeySettings:Pass"]);
                                     byte[] messagebyte = System.Text.Encoding.UTF8.GetBytes(token.ToString());
-                                    var encryptedPassword = Convert.ToBase64String(messagebyte);
+                                    var encodedToken = Convert.ToBase64String(messagebyte);
                                     // A login log row is written for every successful sign-in, and
                                     // its id is returned so the client can refer to this session.
                                     long LogId = SaveUserLoginLog(model.Email, appUser.PracticeId);
@@ -122,7 +122,7 @@ namespace GartaTra.Repository.Implementations
                                         Dictionary<string, bool> EhrUserRights = GetEHRUserRights(appUser.PracticeId, appUser.UserId, false, dbDetail.ContextName);
                                         var cData = new
                                         {
-                                            token = encryptedPassword,
+                                            token = encodedToken,
                                             LogId = LogId,
                                             RightData = EhrUserRights,
                                             TimeOut = appUser.TimeOut,
@@ -135,7 +135,7 @@ namespace GartaTra.Repository.Implementations
                                         Dictionary<string, bool> PMSUserRights =  GetPMSUserRightsNew(appUser.UserId, roleName, appUser.PracticeId ?? 0);
                                         var cData = new
                                         {
-                                            token = encryptedPassword,
+                                            token = encodedToken,
                                             LogId = LogId,
                                             RightData = PMSUserRights,
                                             TimeOut = appUser.TimeOut,

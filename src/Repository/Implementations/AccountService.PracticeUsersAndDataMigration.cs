@@ -35,7 +35,7 @@ namespace GartaTra.Repository.Implementations
         }
 
         /// <summary>The same users as GetAllUser, as a flat list.</summary>
-        public ResponseModel GetAllUser2(CUserVM Users)
+        public ResponseModel GetAllUserList(CUserVM Users)
         {
             return ResponseData.FoundSuccessResponse(FindPracticeUsers());
         }

@@ -57,7 +57,7 @@ namespace GartaTra.Repository.Implementations
             string Host = "";
             string Port = "";
             string From = "";
-            string To = "";
+            string UserName = "";
             string FromPassword = "";
             string IsStagingEmail = _configuration["IsStagingEmail"];
             if(IsStagingEmail == "YES")
@@ -69,7 +69,7 @@ namespace GartaTra.Repository.Implementations
                  Host = _configuration["EmailSettings:Staging:Host"];
                  Port = _configuration["EmailSettings:Staging:Port"];
                  From = _configuration["EmailSettings:Staging:FromEmail"];
-                 To = _configuration["EmailSettings:Staging:FromEmail"];
+                 UserName = _configuration["EmailSettings:Staging:FromEmail"];
                  FromPassword = _configuration["EmailSettings:Staging:FromPassword"];
             }
             else
@@ -81,11 +81,11 @@ namespace GartaTra.Repository.Implementations
                  Host = _configuration["EmailSettings:Live:Host"];
                  Port = _configuration["EmailSettings:Live:Port"];
                  From = _configuration["EmailSettings:Live:FromEmail"];
-                 To = _configuration["EmailSettings:Live:FromEmail"];
+                 UserName = _configuration["EmailSettings:Live:FromEmail"];
                  FromPassword = _configuration["EmailSettings:Live:FromPassword"];
             }
 
-            SendEmail(subject, body, emailTo, From, Host, Port, To, FromPassword);
+            SendEmail(subject, body, emailTo, From, Host, Port, UserName, FromPassword);
 
             #endregion
 
@@ -118,8 +118,8 @@ namespace GartaTra.Repository.Implementations
             var role = TokenData.Role;
             var currentLoginUser = (_context_main.Users).Where(u => u.Email == userEmail).FirstOrDefault();
             var loginUserId = currentLoginUser.Id;
-            var checkIsUnixKeyExist = _context_main.MainUserPractices.Where(mup => mup.UserId == loginUserId && mup.PracticeId == Id).FirstOrDefault();
-            if (checkIsUnixKeyExist != null)
+            var userPractice = _context_main.MainUserPractices.Where(mup => mup.UserId == loginUserId && mup.PracticeId == Id).FirstOrDefault();
+            if (userPractice != null)
             {
 
 
@@ -227,7 +227,7 @@ namespace GartaTra.Repository.Implementations
                         {
                             RoleId = c.roleid,
                             AppModuleId = c.AppModuleId,
-                            AddedBy = c.AddededBy,
+                            AddedBy = c.AddedBy,
                             AddedDate = c.AddedDate,
                             Value = c.Value,
                             InActive = c.InActive,
@@ -268,7 +268,7 @@ namespace GartaTra.Repository.Implementations
                         {
                             RoleId = c.roleid,
                             AppModuleId = c.AppModuleId,
-                            AddedBy = c.AddededBy,
+                            AddedBy = c.AddedBy,
                             AddedDate = c.AddedDate,
                             Value = c.Value,
                             InActive = c.InActive,

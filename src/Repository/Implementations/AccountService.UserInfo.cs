@@ -30,19 +30,19 @@ namespace GartaTra.Repository.Implementations
 {
     public partial class AccountService : IAccountService
     {
-        #region RetrieveAllFuncation
+        #region RetrieveAllFunction
 
 
 
         public async Task<ResponseModel> FindPracticeDbInfo(string practiceName)
         {
-            var lId = TokenData.UserGUID;
+            var userGuid = TokenData.UserGUID;
             using (var connection = new SqlConnection(CommonUtil.GetMainConnectionString()))
 
             {
                 var parameters = new DynamicParameters();
                 parameters.Add("@pPracticeName", practiceName, DbType.AnsiString, ParameterDirection.Input);
-                parameters.Add("@pUserId", lId, DbType.String, ParameterDirection.Input);
+                parameters.Add("@pUserId", userGuid, DbType.String, ParameterDirection.Input);
 
                 var Result = connection.Query("SP_FindDbClientPracticeInfo", parameters, commandType: CommandType.StoredProcedure);
 
@@ -57,11 +57,11 @@ namespace GartaTra.Repository.Implementations
             var UserGUId = TokenData.UserGUID;
             string sQuery = "";
 
-            string roleName = "SELECT r.Name FROM AspNetUsers u WITH(NOLOCK)  JOIN AspNetUserRoles ur WITH(NOLOCK) ON u.Id = ur.UserId  " +
+            string roleQuery = "SELECT r.Name FROM AspNetUsers u WITH(NOLOCK)  JOIN AspNetUserRoles ur WITH(NOLOCK) ON u.Id = ur.UserId  " +
                 "JOIN AspNetRoles r WITH(NOLOCK) ON r.Id = ur.RoleId WHERE u.Email = @pEmail ; ";
             DynamicParameters roleParameters = new DynamicParameters();
             roleParameters.Add("pEmail", EMail);
-            var userRole = DapperUtility.ExecuteDapperQueryFirstOrDefaultMain<String>(roleName, roleParameters);
+            var userRole = DapperUtility.ExecuteDapperQueryFirstOrDefaultMain<String>(roleQuery, roleParameters);
 
             if (userRole != null && (userRole.ToUpper() == "SUPER ADMIN" || userRole.ToUpper() == "SUPER USER"))
             {
@@ -338,7 +338,7 @@ namespace GartaTra.Repository.Implementations
 
 
 
-        private dynamic GenerateLoginJwtToken(string Id, string Email, MainAuthIdentityCustom appUser, string appUserRole, string contextName, string Server, long? PracticeId, string PracticeCode)
+        private dynamic GenerateLoginJwtToken(string sessionId, string Email, MainAuthIdentityCustom appUser, string appUserRole, string contextName, string Server, long? PracticeId, string PracticeCode)
         {
 
             String randomKey = _context_main.MainPractice.FirstOrDefault(p => p.Id == PracticeId)?.Code ?? "";
@@ -354,7 +354,7 @@ namespace GartaTra.Repository.Implementations
                          new Claim("Role",appUserRole),
                          new Claim("UserName",appUser.UserName),
                          new Claim("STEMP",Server),
-                         new Claim("LH",Id.ToString()),
+                         new Claim("LH",sessionId),
                          new Claim("RandomKEY",PracticeId.ToString()),
                           new Claim("UserEmail",Email),
                          new Claim("RandomKeyCode",randomKey),
@@ -373,7 +373,7 @@ namespace GartaTra.Repository.Implementations
                          new Claim("UserName",appUser.UserName),
                          new Claim("TEMP",contextName),
                          new Claim("STEMP",Server),
-                         new Claim("LH",Id.ToString()),
+                         new Claim("LH",sessionId),
                         new Claim("RandomKEY",PracticeId.ToString()),
                          new Claim("UserEmail",Email),
 

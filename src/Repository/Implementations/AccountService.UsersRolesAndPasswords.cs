@@ -30,28 +30,28 @@ namespace GartaTra.Repository.Implementations
     {
         #region Methods
 
-        private GUserVM RecursiveforNodes(List<GUserVM> documentCatogry, GUserVM Catogry)
+        private GUserVM RecursiveforNodes(List<GUserVM> nodes, GUserVM node)
         {
-            var subcat = documentCatogry.Where(w => w.ReportingTo == Catogry.Email).ToList();
-            if (subcat != null && subcat.Count > 0)
+            var subUsers = nodes.Where(w => w.ReportingTo == node.Email).ToList();
+            if (subUsers != null && subUsers.Count > 0)
             {
-                Catogry.SubUsers = subcat;
+                node.SubUsers = subUsers;
 
-                foreach (var subitem in subcat)
+                foreach (var subUser in subUsers)
                 {
-                    checkUser.Add(subitem.ReportingTo);
-                    var PT = RecursiveforNodes(documentCatogry, subitem);
-                    if (PT is null)
-                        return Catogry;
-                    PT = RecursiveforNodes(documentCatogry, subitem);
+                    checkUser.Add(subUser.ReportingTo);
+                    var subNode = RecursiveforNodes(nodes, subUser);
+                    if (subNode is null)
+                        return node;
+                    subNode = RecursiveforNodes(nodes, subUser);
                 }
             }
             else
             {
-                return Catogry;
+                return node;
             }
 
-            return Catogry;
+            return node;
         }
 
         public ResponseModel GetRegisterUserProfile()
@@ -149,8 +149,8 @@ namespace GartaTra.Repository.Implementations
                 var signIn = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(jwtKey));
                 var signinCredential = new SigningCredentials(signIn, SecurityAlgorithms.HmacSha256);
                 var expiry = DateTime.Now;
-                var expirryTime = expiry.AddDays(Convert.ToDouble(jwtExpiry));
-                var securityToken = new JwtSecurityToken(jwtToken.Issuer, jwtToken.Audiences.First(), claims, null, expirryTime, signinCredential);
+                var expiryTime = expiry.AddDays(Convert.ToDouble(jwtExpiry));
+                var securityToken = new JwtSecurityToken(jwtToken.Issuer, jwtToken.Audiences.First(), claims, null, expiryTime, signinCredential);
                 return new JwtSecurityTokenHandler().WriteToken(securityToken);
             }
             else
@@ -194,7 +194,7 @@ namespace GartaTra.Repository.Implementations
 
         public ResponseModel FindBillingUsers(VMSearchCriteria SearchCriteria)
         {
-            string whereOwp = " Where 1=1 ";
+            string whereClause = " Where 1=1 ";
 
             if (SearchCriteria is not null && SearchCriteria.Param_list is not null && SearchCriteria.Param_list.Count > 0)
             {
@@ -202,48 +202,48 @@ namespace GartaTra.Repository.Implementations
                 string val = "";
                 for (int i = 0; i < SearchCriteria.Param_list.Count; i++)
                 {
-                    VMKeyValue user_expense_criteria = new VMKeyValue();
-                    user_expense_criteria = SearchCriteria.Param_list[i];
-                    if (user_expense_criteria != null)
+                    VMKeyValue keyValue = new VMKeyValue();
+                    keyValue = SearchCriteria.Param_list[i];
+                    if (keyValue != null)
                     {
-                        key = (string.IsNullOrEmpty(user_expense_criteria.Key) == true) ? "" : user_expense_criteria.Key;
-                        val = (string.IsNullOrEmpty(user_expense_criteria.Value) == true) ? "" : user_expense_criteria.Value.Replace("'", "''");
+                        key = (string.IsNullOrEmpty(keyValue.Key) == true) ? "" : keyValue.Key;
+                        val = (string.IsNullOrEmpty(keyValue.Value) == true) ? "" : keyValue.Value.Replace("'", "''");
                     }
                     if (key != "" && val != "")
                     {
                         switch (key.ToUpper())
                         {
                             case "CRITERIA":
-                                whereOwp = whereOwp + " and (u.firstName like'" + val.ToString() + "%' or  u.lastName like '" + val.ToString() + "%' or u.Email like '" + val.ToString() + "%')";
+                                whereClause = whereClause + " and (u.firstName like'" + val.ToString() + "%' or  u.lastName like '" + val.ToString() + "%' or u.Email like '" + val.ToString() + "%')";
                                 break;
                             case "USERTYPE":
                                 {
                                     if (val.ToUpper() != "BOTH")
                                     {
-                                        whereOwp = whereOwp + " and (u.UserType = '" + val + "' )";
+                                        whereClause = whereClause + " and (u.UserType = '" + val + "' )";
                                     }
                                 }
                                 break;
                             case "NAME":
-                                whereOwp = whereOwp + " and (u.firstName  +' '+ u.lastName like '%" + val + "%' )";
+                                whereClause = whereClause + " and (u.firstName  +' '+ u.lastName like '%" + val + "%' )";
                                 break;
                             case "EMAIL":
-                                whereOwp = whereOwp + " and u.Email like '%" + val + "%' ";
+                                whereClause = whereClause + " and u.Email like '%" + val + "%' ";
                                 break;
                             case "DBDETAILID":
                                 if (long.TryParse(val, out var dbDetailId))
-                                    whereOwp = whereOwp + " and u.DbDetailId = " + dbDetailId;
+                                    whereClause = whereClause + " and u.DbDetailId = " + dbDetailId;
                                 break;
                             case "TEAMID":
                                 if (long.TryParse(val, out var teamId))
-                                    whereOwp = whereOwp + " and u.TeamId = " + teamId;
+                                    whereClause = whereClause + " and u.TeamId = " + teamId;
                                 break;
                             case "BLOCKEDUSER":
                                 {
                                     if (val == "true")
-                                        whereOwp += " and isuserblock = 1";
+                                        whereClause += " and isuserblock = 1";
                                     if (val == "false")
-                                        whereOwp += " and isuserblock = 0";
+                                        whereClause += " and isuserblock = 0";
                                 }
                                 break;
                         }
@@ -251,8 +251,8 @@ namespace GartaTra.Repository.Implementations
                 }
             }
 
-            var findVComUser = DapperUtility.ExecuteDapperProcedureForPaginationMain(SearchCriteria, "SP_FindBillingUser", whereOwp, null);
-            return findVComUser;
+            var billingUsers = DapperUtility.ExecuteDapperProcedureForPaginationMain(SearchCriteria, "SP_FindBillingUser", whereClause, null);
+            return billingUsers;
 
         }
         #endregion
@@ -266,12 +266,12 @@ namespace GartaTra.Repository.Implementations
                 string val = "";
                 for (int i = 0; i < SearchCriteria.Param_list.Count; i++)
                 {
-                    VMKeyValue user_expense_criteria = new VMKeyValue();
-                    user_expense_criteria = SearchCriteria.Param_list[i];
-                    if (user_expense_criteria != null)
+                    VMKeyValue keyValue = new VMKeyValue();
+                    keyValue = SearchCriteria.Param_list[i];
+                    if (keyValue != null)
                     {
-                        key = (string.IsNullOrEmpty(user_expense_criteria.Key) == true) ? "" : user_expense_criteria.Key.ToString().ToUpper();
-                        val = (string.IsNullOrEmpty(user_expense_criteria.Value) == true) ? "" : user_expense_criteria.Value.ToString().ToUpper();
+                        key = (string.IsNullOrEmpty(keyValue.Key) == true) ? "" : keyValue.Key.ToString().ToUpper();
+                        val = (string.IsNullOrEmpty(keyValue.Value) == true) ? "" : keyValue.Value.ToString().ToUpper();
                     }
                     if (key != "" && val != "")
                     {
@@ -333,10 +333,10 @@ namespace GartaTra.Repository.Implementations
             var email = TokenData.UserEmail;
             var id = TokenData.UserId;
             var role = TokenData.Role;
-            var LH = TokenData.ContextName;
+            var contextName = TokenData.ContextName;
             var practiceId = TokenData.PracticeId;
             var UserType=DapperUtility.ExecuteDapperQueryFirstOrDefaultMain<string>("SELECT UserType From AspNetUsers WHERE Email = @Email", new DynamicParameters(new { Email = email }));
-            Dictionary<string, bool>? RightObj = UserType?.ToUpper() == "EHR" ? GetEHRUserRights(practiceId, id, false, LH) : GetPMSUserRightsNew(id, role, practiceId);
+            Dictionary<string, bool>? RightObj = UserType?.ToUpper() == "EHR" ? GetEHRUserRights(practiceId, id, false, contextName) : GetPMSUserRightsNew(id, role, practiceId);
             var data = new { RightObj };
             return ResponseData.GetSuccessResponse(data);
         }

@@ -4,7 +4,7 @@ namespace VC_BusinessAccessLayer.ViewModels.Main
     {
         public string roleid { get; set; }
         public long AppModuleId { get; set; }
-        public string AddededBy { get; set; }
+        public string AddedBy { get; set; }
         public DateTime? AddedDate { get; set; }
         public string Value { get; set; }
         public bool InActive { get; set; }
