@@ -124,15 +124,14 @@ namespace GartaTra.Repository.Implementations
                 // gets "None".
                 var roleName = _userManager.GetRolesAsync(appUser).Result.SingleOrDefault() ?? "None";
                 var sessionId = Guid.NewGuid().ToString();
-                var result = GenerateLoginJwtToken(sessionId, userEmail, appUser, roleName, mainDbDetail.ContextName, mainDbDetail.Server, Id, mainPractice.Code);
-                var token = result.ToString();
+                var token = GenerateLoginJwtToken(sessionId, userEmail, appUser, roleName, mainDbDetail.ContextName, mainDbDetail.Server, Id, mainPractice.Code);
                 // The token is encrypted with the configured key and then Base64-encoded from its
                 // UTF-8 bytes, so the client must reverse both steps in the opposite order.
                 token = Encrypt.EncryptString(token, _configuration["KeySettings:Pass"]);
                 byte[] bytes = Encoding.UTF8.GetBytes(token);
                 var encodedToken = Convert.ToBase64String(bytes);
                 // Login is logged against the new PracticeId, which was set above.
-                var result_update_logincount = SaveUserLoginLog(appUser.Email, appUser.PracticeId);
+                SaveUserLoginLog(appUser.Email, appUser.PracticeId);
                 var _userLoginResponse = new { token = encodedToken };
                 return ResponseData.GetSuccessResponse(_userLoginResponse, "");
             }

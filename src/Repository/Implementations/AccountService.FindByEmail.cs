@@ -84,7 +84,7 @@ namespace GartaTra.Repository.Implementations
                 user.PracticeName = userData.PracticeName;
                 user.RoleId = userData.RoleId;
                 user.EncounterSettingId = userSetting.EncounterSettingId;
-                user.PicBytes = picBytes != null ? picBytes : null;
+                user.PicBytes = picBytes;
 
                 // The practice's database detail id is returned per assignment, so callers can
                 // pick the database for each practice.

@@ -103,14 +103,13 @@ namespace GartaTra.Repository.Implementations
 
                                     var practiceCode = _context_main.MainPractice.Where(p => p.Id == appUser.PracticeId).Select(p => new { Code = p.Code }).FirstOrDefault();
 
-                                    Guid refreshToken = Guid.NewGuid();
-                                    string refreshToken2 = refreshToken.ToString();
-                                    var token = GenerateLoginJwtToken(refreshToken2, model.Email, appUser, roleName, dbDetail.ContextName, dbDetail.Server, appUser.PracticeId, practiceCode?.Code);
+                                    var refreshToken = Guid.NewGuid().ToString();
+                                    var token = GenerateLoginJwtToken(refreshToken, model.Email, appUser, roleName, dbDetail.ContextName, dbDetail.Server, appUser.PracticeId, practiceCode?.Code);
                                     // The JWT is encrypted with the configured key, then the UTF-8
                                     // bytes are Base64-encoded; that Base64 string is what the
                                     // client receives as "token".
-                                    token = Encrypt.EncryptString(token.ToString(), _configuration["KeySettings:Pass"]);
-                                    byte[] messagebyte = System.Text.Encoding.UTF8.GetBytes(token.ToString());
+                                    token = Encrypt.EncryptString(token, _configuration["KeySettings:Pass"]);
+                                    byte[] messagebyte = System.Text.Encoding.UTF8.GetBytes(token);
                                     var encodedToken = Convert.ToBase64String(messagebyte);
                                     // A login log row is written for every successful sign-in, and
                                     // its id is returned so the client can refer to this session.

@@ -47,8 +47,8 @@ namespace GartaTra.Repository.Implementations
             var token = _userManager.GeneratePasswordResetTokenAsync(appUser).Result;
 
             #region Bind Url
-            token = Encrypt.EncryptString(token.ToString(), _configuration["KeySettings:Pass"]);
-            byte[] encodeTokenByte = System.Text.Encoding.UTF8.GetBytes(token.ToString());
+            token = Encrypt.EncryptString(token, _configuration["KeySettings:Pass"]);
+            byte[] encodeTokenByte = System.Text.Encoding.UTF8.GetBytes(token);
             token = Convert.ToBase64String(encodeTokenByte);
 
             string frontendUrl = "";
@@ -63,7 +63,7 @@ namespace GartaTra.Repository.Implementations
             if(IsStagingEmail == "YES")
             {
                 frontendUrl = _configuration["EmailSettings:Staging:frontendUrl"];
-                 string linkUrl = "<a href='" + frontendUrl + $"{token?.ToString()}" + "&&emailTo=" + emailTo + "'>Reset Password</a>";
+                 string linkUrl = "<a href='" + frontendUrl + token + "&&emailTo=" + emailTo + "'>Reset Password</a>";
                  subject = "Your changed password";
                  body = "<b>Please find the Password Reset Link. </b><br/>" + linkUrl;
                  Host = _configuration["EmailSettings:Staging:Host"];
@@ -75,7 +75,7 @@ namespace GartaTra.Repository.Implementations
             else
             {
                 frontendUrl = _configuration["EmailSettings:Live:frontendUrl"];
-                 string linkUrl = "<a href='" + frontendUrl + $"{token?.ToString()}" + "&&emailTo=" + emailTo + "'>Reset Password</a>";
+                 string linkUrl = "<a href='" + frontendUrl + token + "&&emailTo=" + emailTo + "'>Reset Password</a>";
                  subject = "Your changed password";
                  body = "<b>Please find the Password Reset Link. </b><br/>" + linkUrl;
                  Host = _configuration["EmailSettings:Live:Host"];
@@ -98,7 +98,6 @@ namespace GartaTra.Repository.Implementations
         {
             using MailMessage mailMessage = new MailMessage();
             using SmtpClient smtpClient = new SmtpClient();
-            string sendresponsefrommail = string.Empty;
             MailAddress fromMail = new MailAddress(From);
             mailMessage.From = fromMail;
             mailMessage.To.Add(emailTo);
@@ -116,7 +115,7 @@ namespace GartaTra.Repository.Implementations
         {
             var userEmail = TokenData.UserEmail;
             var role = TokenData.Role;
-            var currentLoginUser = (_context_main.Users).Where(u => u.Email == userEmail).FirstOrDefault();
+            var currentLoginUser = _context_main.Users.Where(u => u.Email == userEmail).FirstOrDefault();
             var loginUserId = currentLoginUser.Id;
             var userPractice = _context_main.MainUserPractices.Where(mup => mup.UserId == loginUserId && mup.PracticeId == Id).FirstOrDefault();
             if (userPractice != null)
@@ -141,8 +140,8 @@ namespace GartaTra.Repository.Implementations
                 var newSessionId = Guid.NewGuid().ToString();
                 var token = GenerateLoginJwtToken(newSessionId, userEmail, currentLoginUser, UserRole, dbDetail.ContextName, dbDetail.Server, Id, mainPractice.Code);
                 #region EncryptToken
-                token = Encrypt.EncryptString(token.ToString(), _configuration["KeySettings:Pass"]);
-                byte[] encodeTokenByte = System.Text.Encoding.UTF8.GetBytes(token.ToString());
+                token = Encrypt.EncryptString(token, _configuration["KeySettings:Pass"]);
+                byte[] encodeTokenByte = System.Text.Encoding.UTF8.GetBytes(token);
                 token = Convert.ToBase64String(encodeTokenByte);
                 #endregion
                 long loginId = SaveUserLoginLog(currentLoginUser.Email, currentLoginUser.PracticeId);

@@ -99,8 +99,8 @@ namespace GartaTra.Repository.Implementations
             {
                 username = Email,
                 practiceid = practiceId,
-                logindatetime = Convert.ToDateTime(DateTime.Now),
-                serverlogindatetime = Convert.ToDateTime(DateTime.Now),
+                logindatetime = DateTime.Now,
+                serverlogindatetime = DateTime.Now,
                 systemip = systemip,
                 hostname = host,
                 isloginfail = false
@@ -214,7 +214,6 @@ namespace GartaTra.Repository.Implementations
         }
         public DataTable GetUserLocations(TokenData tokenData)
         {
-            DataTable dt = new DataTable();
             var Param = new List<SqlParameter> {
         new SqlParameter("@pPracticeId", tokenData.PracticeId)
     };
@@ -257,7 +256,6 @@ namespace GartaTra.Repository.Implementations
         }
         public DataTable GetUserProviders(TokenData tokenData)
         {
-            DataTable dt = new DataTable();
             var Param = new List<SqlParameter> {
         new SqlParameter("@pPracticeId", tokenData.PracticeId)
     };
@@ -271,7 +269,7 @@ namespace GartaTra.Repository.Implementations
             var parameters = new DynamicParameters();
             parameters.Add("@Email", users.Email, DbType.String, ParameterDirection.Input);
             parameters.Add("@Message", null, DbType.String, ParameterDirection.Output, 500);
-            var result = DapperUtility.ExecuteDapperProcedureMain<dynamic>(p_Query, parameters);
+            DapperUtility.ExecuteDapperProcedureMain<dynamic>(p_Query, parameters);
             string sMessage = parameters.Get<string>("@Message");
 
             return ResponseData.SaveResponse(sMessage);
@@ -280,7 +278,7 @@ namespace GartaTra.Repository.Implementations
         {
 
             string sQuery = $"update UserLoginLog set logoutdatetime=SYSDATETIME(),serverlogoutdatetime=SYSDATETIME() where id ={id}";
-            var Result = DapperUtility.ExecuteDapperScalarClient(sQuery, _context_client);
+            DapperUtility.ExecuteDapperScalarClient(sQuery, _context_client);
 
             return ResponseData.SaveResponse("Data Saved Successfully");
         }
@@ -298,12 +296,11 @@ namespace GartaTra.Repository.Implementations
                 string sKeyValue = "";
                 for (int i = 0; i < SearchCriteria.Param_list.Count; i++)
                 {
-                    VMKeyValue objKeyValue = new VMKeyValue();
-                    objKeyValue = SearchCriteria.Param_list[i];
+                    VMKeyValue objKeyValue = SearchCriteria.Param_list[i];
                     if (objKeyValue != null)
                     {
-                        sKeyName = string.IsNullOrEmpty(objKeyValue.Key) ? "" : objKeyValue.Key.ToString();
-                        sKeyValue = string.IsNullOrEmpty(objKeyValue.Value) ? "" : objKeyValue.Value.ToString();
+                        sKeyName = string.IsNullOrEmpty(objKeyValue.Key) ? "" : objKeyValue.Key;
+                        sKeyValue = string.IsNullOrEmpty(objKeyValue.Value) ? "" : objKeyValue.Value;
                     }
 
                     if (sKeyName != "" && sKeyValue != "")
@@ -338,7 +335,7 @@ namespace GartaTra.Repository.Implementations
 
 
 
-        private dynamic GenerateLoginJwtToken(string sessionId, string Email, MainAuthIdentityCustom appUser, string appUserRole, string contextName, string Server, long? PracticeId, string PracticeCode)
+        private string GenerateLoginJwtToken(string sessionId, string Email, MainAuthIdentityCustom appUser, string appUserRole, string contextName, string Server, long? PracticeId, string PracticeCode)
         {
 
             String randomKey = _context_main.MainPractice.FirstOrDefault(p => p.Id == PracticeId)?.Code ?? "";

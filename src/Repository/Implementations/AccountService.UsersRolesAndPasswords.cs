@@ -18,7 +18,6 @@ using VC_CommonMethod.MiddelWare.ResponseData;
 using VC_CommonMethod.ViewModels.VMUser;
 using Dapper;
 using ExtensionMethods = VC_CommonMethod.Model.ExtensionMethods;
-using VC_CommonMethod.Model;
 using Microsoft.Extensions.Configuration;
 using System.Data.SqlClient;
 using Microsoft.AspNetCore.Http;
@@ -164,7 +163,7 @@ namespace GartaTra.Repository.Implementations
                 var roles = _userManager.GetRolesAsync(PracticeUser).Result.SingleOrDefault() ?? "None";
                 var refreshToken = Guid.NewGuid().ToString();
                 var tokenObj = GenerateLoginJwtToken(refreshToken, email, PracticeUser, roles, dbConnectionList.ContextName, dbConnectionList.Server, dbConnectionList.PracticeId, dbConnectionList.PracticeCode.ToString());
-                return tokenObj.ToString();
+                return tokenObj;
             }
         }
 
@@ -202,19 +201,18 @@ namespace GartaTra.Repository.Implementations
                 string val = "";
                 for (int i = 0; i < SearchCriteria.Param_list.Count; i++)
                 {
-                    VMKeyValue keyValue = new VMKeyValue();
-                    keyValue = SearchCriteria.Param_list[i];
+                    VMKeyValue keyValue = SearchCriteria.Param_list[i];
                     if (keyValue != null)
                     {
-                        key = (string.IsNullOrEmpty(keyValue.Key) == true) ? "" : keyValue.Key;
-                        val = (string.IsNullOrEmpty(keyValue.Value) == true) ? "" : keyValue.Value.Replace("'", "''");
+                        key = string.IsNullOrEmpty(keyValue.Key) ? "" : keyValue.Key;
+                        val = string.IsNullOrEmpty(keyValue.Value) ? "" : keyValue.Value.Replace("'", "''");
                     }
                     if (key != "" && val != "")
                     {
                         switch (key.ToUpper())
                         {
                             case "CRITERIA":
-                                whereClause = whereClause + " and (u.firstName like'" + val.ToString() + "%' or  u.lastName like '" + val.ToString() + "%' or u.Email like '" + val.ToString() + "%')";
+                                whereClause = whereClause + " and (u.firstName like'" + val + "%' or  u.lastName like '" + val + "%' or u.Email like '" + val + "%')";
                                 break;
                             case "USERTYPE":
                                 {
@@ -266,18 +264,15 @@ namespace GartaTra.Repository.Implementations
                 string val = "";
                 for (int i = 0; i < SearchCriteria.Param_list.Count; i++)
                 {
-                    VMKeyValue keyValue = new VMKeyValue();
-                    keyValue = SearchCriteria.Param_list[i];
+                    VMKeyValue keyValue = SearchCriteria.Param_list[i];
                     if (keyValue != null)
                     {
-                        key = (string.IsNullOrEmpty(keyValue.Key) == true) ? "" : keyValue.Key.ToString().ToUpper();
-                        val = (string.IsNullOrEmpty(keyValue.Value) == true) ? "" : keyValue.Value.ToString().ToUpper();
+                        key = string.IsNullOrEmpty(keyValue.Key) ? "" : keyValue.Key.ToUpper();
+                        val = string.IsNullOrEmpty(keyValue.Value) ? "" : keyValue.Value.ToUpper();
                     }
                     if (key != "" && val != "")
                     {
-                        var res = key.ToUpper();
-
-                        switch (res)
+                        switch (key)
                         {
                             case "USERTYPE":
                                 {
@@ -323,8 +318,8 @@ namespace GartaTra.Repository.Implementations
             var roles = _userManager.GetRolesAsync(user).Result.SingleOrDefault() ?? "None";
             var refreshToken = Guid.NewGuid().ToString();
             var tokenObj = GenerateLoginJwtToken(refreshToken, email, user, roles, dbConnectionList.ContextName, dbConnectionList.Server, dbConnectionList.PracticeId, dbConnectionList.PracticeCode.ToString());
-            tokenObj = Encrypt.EncryptString(tokenObj.ToString(), _configuration["KeySettings:Pass"]);
-            var bytes = System.Text.Encoding.UTF8.GetBytes(tokenObj.ToString());
+            tokenObj = Encrypt.EncryptString(tokenObj, _configuration["KeySettings:Pass"]);
+            var bytes = System.Text.Encoding.UTF8.GetBytes(tokenObj);
             var token= Convert.ToBase64String(bytes);
             return ResponseData.GetSuccessResponse(new { token });
         }
